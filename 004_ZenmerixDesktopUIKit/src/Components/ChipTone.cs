@@ -1,0 +1,14 @@
+namespace Zenmerix.Desktop.UI.Kit.Components;
+
+/// <summary>The tone of a <see cref="Chip"/>.</summary>
+public enum ChipTone
+{
+    /// <summary>
+    /// Member order sets the underlying numbers; appending keeps stored values stable.
+    /// </summary>
+    Neutral,
+    Success,
+    Warning,
+    Danger,
+    Info,
+}

@@ -1,0 +1,12 @@
+using Zenmerix.Desktop.Core.Results;
+
+namespace Zenmerix.Desktop.Modules.Pos.Application;
+
+/// <summary>
+/// Prints a <see cref="Receipt"/> (design §4.4) in the chosen <see cref="ReceiptFormat"/>.
+/// </summary>
+public interface IReceiptPrinter
+{
+    /// <summary>Sends the receipt to the printer.</summary>
+    Task<Result> PrintAsync(Receipt receipt, ReceiptFormat format, CancellationToken ct = default);
+}

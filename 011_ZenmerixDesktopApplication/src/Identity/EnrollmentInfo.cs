@@ -1,0 +1,11 @@
+namespace Zenmerix.Desktop.Application.Identity;
+
+/// <summary>
+/// Result of a successful device enrollment (PLAN-11 §7.1). Consumers must never
+/// parse DeviceCode.
+/// </summary>
+public sealed record EnrollmentInfo(
+    Guid DeviceId,
+    string DeviceCode,
+    string TenantId,
+    string TenantName);

@@ -1,0 +1,17 @@
+namespace Zenmerix.Desktop.Application.Session;
+
+/// <summary>
+/// The running cashier session (PLAN-11 §6.4/§6.5). <see cref="Changed"/> fires on
+/// every transition.
+/// </summary>
+public interface ICurrentSession
+{
+    /// <summary>
+    /// Declared non-nullable; check IsLocked before acting on it.
+    /// </summary>
+    CashierSession Current { get; }
+
+    bool IsLocked { get; }
+
+    event EventHandler Changed;
+}

@@ -1,0 +1,10 @@
+namespace Zenmerix.Desktop.Application.Sync;
+
+/// <summary>
+/// Post-commit notifications from the outbox writer (PLAN-11 §6.3).
+/// </summary>
+public interface IOutboxSignal
+{
+    /// <summary>Fires after an outbox write transaction commits.</summary>
+    event EventHandler OperationsCommitted;
+}

@@ -1,0 +1,14 @@
+namespace Zenmerix.Desktop.Application.Sync;
+
+/// <summary>Lifecycle of an outbox row (PLAN-11 §4.3).</summary>
+public enum OutboxState
+{
+    /// <summary>Queued, waiting to be sent.</summary>
+    Pending = 0,
+
+    /// <summary>The server accepted it.</summary>
+    Acknowledged = 1,
+
+    /// <summary>The server rejected the operation.</summary>
+    Rejected = 2,
+}
