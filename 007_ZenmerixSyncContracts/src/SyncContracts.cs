@@ -98,3 +98,46 @@ public static class OperationStatus
     public static bool IsTerminalSuccess(string status) =>
         status is Applied or AppliedWithWarnings or Duplicate;
 }
+
+/// <summary>
+/// One changed row in a pull page. <see cref="Entity"/> is a <see cref="SyncEntities"/> name and
+/// <see cref="Op"/> a <see cref="ChangeOps"/> value.
+/// </summary>
+public sealed class EntityChange
+{
+    public string Entity { get; set; } = string.Empty;
+
+    /// <summary>The row's key as text (a server id, or the user id for cashiers).</summary>
+    public string Id { get; set; } = string.Empty;
+
+    public string Op { get; set; } = ChangeOps.Upsert;
+
+    /// <summary>The entity's sync DTO as JSON. Null for a delete.</summary>
+    public string? DataJson { get; set; }
+}
+
+/// <summary>
+/// The server's outcome for one pushed operation, in the order the operations were sent.
+/// </summary>
+public sealed class OperationResult
+{
+    public Guid OpId { get; set; }
+
+    /// <summary><see cref="OperationStatus"/>.</summary>
+    public string Status { get; set; } = OperationStatus.Applied;
+
+    /// <summary><see cref="RejectCodes"/> when rejected or deferred.</summary>
+    public string? Code { get; set; }
+    public string? Message { get; set; }
+    public List<OperationWarning>? Warnings { get; set; }
+
+    /// <summary>Ids the server assigned, such as "invoiceId" and "invoiceNo" for a sale.</summary>
+    public Dictionary<string, string> ServerRefs { get; set; } = [];
+}
+
+/// <summary>A non-blocking note on an applied operation; <see cref="Code"/> is a <see cref="WarningCodes"/> value.</summary>
+public sealed class OperationWarning
+{
+    public string Code { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+}

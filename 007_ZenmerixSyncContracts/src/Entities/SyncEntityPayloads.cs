@@ -39,3 +39,82 @@ public sealed class TenantSettingsSyncDto
     /// <summary>Walk-in customer id. Null when unset.</summary>
     public long? WalkInCustomerId { get; set; }
 }
+
+/// <summary>Shared row payload for synced items. The key travels as the change's id.</summary>
+public sealed class ItemSyncDto
+{
+    public long Id { get; set; }
+    public string? Code { get; set; }
+    public string? Barcode { get; set; }
+    public string? Sku { get; set; }
+    public string? Name { get; set; }
+    public long? CategoryId { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal CostPrice { get; set; }
+    public decimal VatPercent { get; set; }
+    public bool IsService { get; set; }
+    public int Quantity { get; set; }
+    public string? ImageUrl { get; set; }
+    public bool Active { get; set; } = true;
+}
+
+/// <summary>The device's own company, the receipt heading.</summary>
+public sealed class CompanySyncDto
+{
+    public string? Name { get; set; }
+    public string? Address { get; set; }
+    public string? Phone { get; set; }
+    public string? Email { get; set; }
+    public string? VatNumber { get; set; }
+    public string? LogoUrl { get; set; }
+    public string? ReceiptFooter { get; set; }
+}
+
+public sealed class PaymentTypeSyncDto
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? Description { get; set; }
+}
+
+public sealed class CurrencySyncDto
+{
+    public long Id { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    public string? Symbol { get; set; }
+    public bool IsBase { get; set; }
+    public bool IsDefault { get; set; }
+}
+
+public sealed class VatRateSyncDto
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public decimal Percentage { get; set; }
+    public bool IsDefault { get; set; }
+}
+
+/// <summary>A POS-eligible cashier of the tenant. Streamed with the user id as the change's id.</summary>
+public sealed class CashierSyncDto
+{
+    public string UserId { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public string? Email { get; set; }
+    public string? Initials { get; set; }
+    public bool HasPin { get; set; }
+    public List<string> Permissions { get; set; } = [];
+}
+
+public sealed class CustomerSyncDto
+{
+    public long Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? CompanyName { get; set; }
+    public string? Phone { get; set; }
+    public string? Email { get; set; }
+    public string? LifecycleStatus { get; set; }
+    public bool Active { get; set; } = true;
+    public bool CreditAllowed { get; set; }
+    public bool IsWalkIn { get; set; }
+}

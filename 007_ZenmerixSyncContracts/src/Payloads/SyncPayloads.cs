@@ -146,3 +146,17 @@ public sealed class PosTenderV1
     /// (e.g. transaction number); receipt-facing.</summary>
     public string? Reference { get; set; }
 }
+
+/// <summary>
+/// A customer created on the till. <see cref="ClientId"/> is the client alias later sales use
+/// until the server id is known.
+/// </summary>
+public sealed class CustomerCreateV1
+{
+    public Guid ClientId { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? CompanyName { get; set; }
+    public string? Phone { get; set; }
+    public string? Email { get; set; }
+    public string? Address { get; set; }
+}

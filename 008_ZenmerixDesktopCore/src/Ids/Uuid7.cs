@@ -54,4 +54,48 @@ public sealed partial class Uuid7
     {
         _time = time ?? TimeProvider.System;
     }
+
+    /// <summary>
+    /// A new UUIDv7 from this generator. The 12 bits after the version hold a counter that restarts
+    /// each millisecond, so ids from one generator sort in creation order; if the counter runs out
+    /// (or the clock steps back) the timestamp is carried forward from the last one issued.
+    /// </summary>
+    public Guid Next()
+    {
+        Span<byte> bytes = stackalloc byte[16];
+        RandomNumberGenerator.Fill(bytes[8..]);
+
+        long ms;
+        int counter;
+        lock (_gate)
+        {
+            ms = _time.GetUtcNow().ToUnixTimeMilliseconds();
+            if (ms > _lastMs)
+            {
+                _lastMs = ms;
+                _counter = 0;
+            }
+            else if (++_counter > 0xFFF)
+            {
+                _lastMs++;
+                _counter = 0;
+            }
+
+            ms = _lastMs;
+            counter = _counter;
+        }
+
+        bytes[0] = (byte)(ms >> 40);
+        bytes[1] = (byte)(ms >> 32);
+        bytes[2] = (byte)(ms >> 24);
+        bytes[3] = (byte)(ms >> 16);
+        bytes[4] = (byte)(ms >> 8);
+        bytes[5] = (byte)ms;
+        // Version 7 in the high nibble of byte 6, the counter in the 12 bits after it.
+        bytes[6] = (byte)(0x70 | (counter >> 8));
+        bytes[7] = (byte)counter;
+        // RFC 9562 variant: the two high bits of byte 8 are 10.
+        bytes[8] = (byte)(0x80 | (bytes[8] & 0x3F));
+        return new Guid(bytes, bigEndian: true);
+    }
 }

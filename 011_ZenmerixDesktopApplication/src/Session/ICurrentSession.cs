@@ -7,9 +7,9 @@ namespace Zenmerix.Desktop.Application.Session;
 public interface ICurrentSession
 {
     /// <summary>
-    /// Declared non-nullable; check IsLocked before acting on it.
+    /// Null while nobody is signed in; check IsLocked before acting on it.
     /// </summary>
-    CashierSession Current { get; }
+    CashierSession? Current { get; }
 
     bool IsLocked { get; }
 

@@ -1,7 +1,5 @@
 namespace Zenmerix.Desktop.Application.Sync;
 
-using Zenmerix.Desktop.Core.Sync;
-
 /// <summary>
 /// Live snapshot of the sync engine’s state, exposed to the shell so
 /// the status bar / toolbar can render green/grey/red dots, queue

@@ -14,6 +14,8 @@ public enum AppUpdateState
     Idle,
     Checking,
     UpToDate,
+    UpdateAvailable,
     Downloading,
     ReadyToRestart,
+    Error,
 }
