@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -5,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Zenmerix.Desktop.Composition.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(global::Zenmerix.Desktop.Infrastructure.Persistence.LocalDbContext))]
+    [Migration("20250101000000_InitialLocal")]
     public partial class InitialLocal : Migration
     {
     }
