@@ -30,6 +30,6 @@ public sealed class CustomersModule : IDesktopModule
 
     public IReadOnlyList<NavEntry> Navigation { get; } = new[]
     {
-        new NavEntry("customers.list", "Customers", "/customers", "users", "Item Cart", 30, RequiresPermission: true),
+        new NavEntry("customers.list", "Customers", "/customers", "users", "Item Cart", 30, AvailableOffline: true),
     };
 }

@@ -49,7 +49,7 @@ public sealed class PosModule : IDesktopModule
     /// </summary>
     public IReadOnlyList<NavEntry> Navigation { get; } = new[]
     {
-        new NavEntry("pos.terminal", "Sell", "/pos", "cart", "Item Cart", Order: 10, RequireOpenSession: true),
-        new NavEntry("pos.sales", "Sales", "/sales", "receipt", "Item Cart", Order: 20, RequireOpenSession: true)
+        new NavEntry("pos.terminal", "Sell", "/pos", "cart", "Item Cart", Order: 10),
+        new NavEntry("pos.sales", "Sales", "/sales", "receipt", "Item Cart", Order: 20)
     };
 }

@@ -20,18 +20,18 @@ public class OutboxStateChip : ComponentBase
         {
             case OutboxState.Pending:
                 __builder.OpenComponent<StatusChip>(0);
-                __builder.AddComponentParameter(1, "Tone", ChipTone.info);
+                __builder.AddComponentParameter(1, "Tone", ChipTone.Info);
                 __builder.AddAttribute(2, "ChildContent", (RenderFragment)(__builder2 =>
                 {
                     __builder2.AddContent(3, "Pending");
                 }));
                 __builder.CloseComponent();
                 break;
-            case OutboxState.Applied:
+            case OutboxState.Acknowledged:
                 __builder.OpenComponent<StatusChip>(4);
-                // Warnings only counts for Applied. Any positive value turns the chip to warn tone
+                // Warnings only counts for Acknowledged. Any positive value turns the chip to warning tone
                 // with "Applied · review", while Pending and Rejected ignore it.
-                __builder.AddComponentParameter(5, "Tone", Warnings > 0 ? ChipTone.warn : ChipTone.success);
+                __builder.AddComponentParameter(5, "Tone", Warnings > 0 ? ChipTone.Warning : ChipTone.Success);
                 __builder.AddAttribute(6, "ChildContent", (RenderFragment)(__builder2 =>
                 {
                     __builder2.AddContent(7, Warnings > 0 ? "Applied · review" : "Applied");
@@ -40,7 +40,7 @@ public class OutboxStateChip : ComponentBase
                 break;
             case OutboxState.Rejected:
                 __builder.OpenComponent<StatusChip>(8);
-                __builder.AddComponentParameter(9, "Tone", ChipTone.danger);
+                __builder.AddComponentParameter(9, "Tone", ChipTone.Danger);
                 __builder.AddAttribute(10, "ChildContent", (RenderFragment)(__builder2 =>
                 {
                     __builder2.AddContent(11, "Rejected");

@@ -70,7 +70,7 @@ public class SyncStatusBadge : ComponentBase, IDisposable
             __builder.AddAttribute(22, "href", "diagnostics");
             __builder.AddAttribute(23, "aria-label", $"{_status.RejectedOperations} rejected — open diagnostics");
             __builder.OpenComponent<StatusChip>(24);
-            __builder.AddComponentParameter(25, "Tone", ChipTone.danger);
+            __builder.AddComponentParameter(25, "Tone", ChipTone.Danger);
             __builder.AddAttribute(26, "ChildContent", (RenderFragment)(__builder2 =>
             {
                 __builder2.AddContent(27, _status.RejectedOperations);
@@ -83,7 +83,7 @@ public class SyncStatusBadge : ComponentBase, IDisposable
         __builder.OpenElement(29, "button");
         __builder.AddAttribute(30, "type", "button");
         __builder.AddAttribute(31, "class", "btn btn-sm btn-ghost");
-        // Only Offline blocks a manual sync. Unreachable and unrecognised connectivity still allow
+        // Only NoInternet blocks a manual sync. ServerUnreachable and unrecognised connectivity still allow
         // a retry.
         __builder.AddAttribute(32, "disabled", !CanSyncNow);
         __builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SyncNowAsync));
@@ -106,13 +106,13 @@ public class SyncStatusBadge : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Becomes the CSS suffix of the dot, e.g. Unreachable gives "sync-dot sync-unreachable".
+    /// Becomes the CSS suffix of the dot, e.g. ServerUnreachable gives "sync-dot sync-unreachable".
     /// </summary>
     private string Tone => _status.Connectivity switch
     {
         ConnectivityState.Online      => _status.IsSyncing ? "syncing" : "online",
-        ConnectivityState.Offline     => "offline",
-        ConnectivityState.Unreachable => "unreachable",
+        ConnectivityState.NoInternet  => "offline",
+        ConnectivityState.ServerUnreachable => "unreachable",
         _                             => "unknown",
     };
 
@@ -124,12 +124,12 @@ public class SyncStatusBadge : ComponentBase, IDisposable
             {
                 case ConnectivityState.Online:
                     return _status.IsSyncing ? "Syncing…" : "Online";
-                case ConnectivityState.Offline:
+                case ConnectivityState.NoInternet:
                     return _status.OfflineSinceUtc is { } since
                         ? "Offline since " + Since(since)
                         : "Offline";
-                case ConnectivityState.Unreachable:
-                    // Unreachable reuses OfflineSinceUtc as the moment the server started failing.
+                case ConnectivityState.ServerUnreachable:
+                    // ServerUnreachable reuses OfflineSinceUtc as the moment the server started failing.
                     return _status.OfflineSinceUtc is { } failing
                         ? "Server unreachable since " + Since(failing)
                         : "Server unreachable";
@@ -162,7 +162,7 @@ public class SyncStatusBadge : ComponentBase, IDisposable
     }
 
     private bool CanSyncNow =>
-        !_manual && !_status.IsSyncing && _status.Connectivity != ConnectivityState.Offline;
+        !_manual && !_status.IsSyncing && _status.Connectivity != ConnectivityState.NoInternet;
 
     /// <remarks>Shows only the time when the moment falls on today's local date,
     /// otherwise date and time, so an outage from yesterday doesn't read as

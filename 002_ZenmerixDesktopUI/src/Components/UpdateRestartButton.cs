@@ -51,7 +51,7 @@ public class UpdateRestartButton : ComponentBase, IDisposable
         __builder.AddComponentParameter(11, "Open", _confirm);
         __builder.AddComponentParameter(12, "Title", "Install ZENMERIX POS " + _status.AvailableVersion + "?");
         __builder.AddComponentParameter(13, "OnClose", EventCallback.Factory.Create(this, Close));
-        __builder.AddComponentParameter(14, "Size", DialogSize.sm);
+        __builder.AddComponentParameter(14, "Size", DialogSize.Small);
         __builder.AddComponentParameter(15, "Busy", _busy);
         __builder.AddAttribute(16, "ChildContent", (RenderFragment)(__builder2 =>
         {

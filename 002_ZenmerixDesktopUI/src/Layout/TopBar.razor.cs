@@ -40,8 +40,8 @@ public class TopBar : ComponentBase, IDisposable
         // Shows the same "—" placeholder as the nav footer when no code is set.
         __builder.AddContent(11, Shell.Device.DeviceCode ?? "—");
         __builder.CloseElement();
-        // Only the Paused lifecycle state shows a chip. Other states add nothing here.
-        if (Shell.DeviceState == DeviceLifecycleState.Paused)
+        // Only the ModuleDisabled lifecycle state shows a chip. Other states add nothing here.
+        if (Shell.DeviceState == DeviceLifecycleState.ModuleDisabled)
         {
             __builder.OpenComponent<StatusChip>(12);
             __builder.AddComponentParameter(13, "Tone", ChipTone.Warning);
@@ -81,14 +81,14 @@ public class TopBar : ComponentBase, IDisposable
             __builder.CloseElement();
             // Method holds a single value, so at most one of the two chips shows. PIN is neutral,
             // offline sign-in is a warning, and any other method shows none.
-            if (cashier.Method == AuthMethod.OfflinePin)
+            if (cashier.Method == AuthMethod.Pin)
             {
                 __builder.OpenComponent<StatusChip>(35);
                 __builder.AddComponentParameter(36, "Tone", ChipTone.Neutral);
                 __builder.AddComponentParameter(37, "ChildContent", (RenderFragment)(__builder2 => __builder2.AddContent(38, "PIN")));
                 __builder.CloseComponent();
             }
-            if (cashier.Method == AuthMethod.OfflineLocal)
+            if (cashier.Method == AuthMethod.PasswordOffline)
             {
                 __builder.OpenComponent<StatusChip>(39);
                 __builder.AddComponentParameter(40, "Tone", ChipTone.Warning);
@@ -162,8 +162,8 @@ public class TopBar : ComponentBase, IDisposable
     /// </summary>
     private static string CashierTitle(CashierSession c) => c.Method switch
     {
-        AuthMethod.OfflinePin => c.DisplayName + " — unlocked with PIN",
-        AuthMethod.OfflineLocal => c.DisplayName + " — signed in offline",
+        AuthMethod.Pin => c.DisplayName + " — unlocked with PIN",
+        AuthMethod.PasswordOffline => c.DisplayName + " — signed in offline",
         _ => c.DisplayName,
     };
 

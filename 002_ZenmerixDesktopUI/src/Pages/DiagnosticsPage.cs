@@ -190,7 +190,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         // list. The section closes further down.
         builder.CloseElement(); // dl
 
-        if (_updates.State != AppUpdateState.Disabled)
+        if (_updates.State != AppUpdateState.NotSupported)
         {
             // The check button stays disabled while any check is in flight, while a download runs,
             // or while an update waits for a restart.
@@ -495,7 +495,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
     private string ConnectivityText => _status.Connectivity switch
     {
         ConnectivityState.Online => "Online",
-        ConnectivityState.Offline => _status.OfflineSinceUtc is { } off
+        ConnectivityState.NoInternet => _status.OfflineSinceUtc is { } off
             ? $"No internet since {LocalTime.DateTimeText(off, Time)}" : "No internet",
         ConnectivityState.ServerUnreachable => _status.OfflineSinceUtc is { } down
             ? $"Server unreachable since {LocalTime.DateTimeText(down, Time)}" : "Server unreachable",
@@ -541,7 +541,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
 
     private string UpdateText => _updates.State switch
     {
-        AppUpdateState.Disabled => "Automatic updates are off in this build",
+        AppUpdateState.NotSupported => "Automatic updates are off in this build",
         AppUpdateState.Checking => "Checking…",
         AppUpdateState.UpToDate => "Up to date",
         AppUpdateState.Downloading => $"Downloading {_updates.AvailableVersion} ({_updates.DownloadPercent ?? 0}%)",

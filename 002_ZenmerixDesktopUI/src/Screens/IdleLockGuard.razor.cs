@@ -96,9 +96,9 @@ public class IdleLockGuard : ComponentBase, IAsyncDisposable
     public Task OnActivity() => InvokeAsync(() =>
     {
         _timer.Activity();
-        // While calm, activity only resets the timer. Skipping the render avoids a render for
+        // While Active, activity only resets the timer. Skipping the render avoids a render for
         // every pointer move or keystroke.
-        if (_eval.Phase != IdlePhase.Calm)
+        if (_eval.Phase != IdlePhase.Active)
         {
             _eval = _timer.Evaluate();
             StateHasChanged();
@@ -153,10 +153,10 @@ public class IdleLockGuard : ComponentBase, IAsyncDisposable
             _focusStay = true;
         }
 
-        // Calm to Calm skips rendering, so a quiet page costs nothing per tick. Any other case
+        // Active to Active skips rendering, so a quiet page costs nothing per tick. Any other case
         // renders: a phase change, or every tick while the warning is up so the countdown moves
-        // (for example 30, 29, 28).
-        if (_eval.Phase != previous || previous != IdlePhase.Calm)
+        // (for example 10, 9, 8).
+        if (_eval.Phase != previous || previous != IdlePhase.Active)
         {
             StateHasChanged();
         }

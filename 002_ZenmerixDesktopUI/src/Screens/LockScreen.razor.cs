@@ -46,7 +46,7 @@ public class LockScreen : ComponentBase, IDisposable
 
     private DateTime Now => LocalTime.ToLocal(Time.GetUtcNow().UtcDateTime, Time);
     private DateTime UtcNow => Time.GetUtcNow().UtcDateTime;
-    private bool IsOffline => _connectivity is ConnectivityState.Unreachable or ConnectivityState.Rejected;
+    private bool IsOffline => _connectivity is ConnectivityState.NoInternet or ConnectivityState.ServerUnreachable;
 
     /// <summary>
     /// Lockout is over once the UTC deadline passes; OnTick then clears _lockedUntil and announces
@@ -281,9 +281,8 @@ public class LockScreen : ComponentBase, IDisposable
                 builder.OpenElement(137, "span");
                 builder.AddAttribute(138, "class", "tabular");
                 builder.AddAttribute(139, "data-testid", "lockout-countdown");
-                // _lockedUntil is UTC; Now is converted back to UTC so both sides of the
-                // subtraction share a clock.
-                builder.AddContent(140, LocalTime.Countdown(_lockedUntil!.Value - Now.ToUniversalTime()));
+                // _lockedUntil is UTC, so it is measured against UtcNow.
+                builder.AddContent(140, LocalTime.Countdown(_lockedUntil!.Value - UtcNow));
                 builder.CloseElement();
                 builder.CloseElement();
             }
@@ -449,6 +448,8 @@ public class LockScreen : ComponentBase, IDisposable
 
     private async Task BackAsync()
     {
+        // A PIN check in flight still reads _selected when it returns.
+        if (_busy) return;
         _selected = null;
         _pin = string.Empty;
         _error = null;

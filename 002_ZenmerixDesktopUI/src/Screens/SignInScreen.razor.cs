@@ -21,7 +21,7 @@ public partial class SignInScreen : IDisposable
     /// An unreachable server counts as offline, because sign-in is equally limited to people who
     /// have signed in here before.
     /// </summary>
-    private bool IsOffline => _connectivity is ConnectivityState.Offline or ConnectivityState.ServerUnreachable;
+    private bool IsOffline => _connectivity is ConnectivityState.NoInternet or ConnectivityState.ServerUnreachable;
     private ConnectivityState _connectivity;
 
     protected override void OnInitialized()

@@ -82,6 +82,9 @@ public sealed class IdleLockTimer
 /// The phase of idleness at an instant: active (indicator quiet), in the warning
 /// countdown, or overdue to lock.
 /// </summary>
+/// <remarks>Exposed, because the overlay that warns of it and the act of locking are
+/// different decisions: a cashier who types mid-countdown wants the warning going, but
+/// their keystroke is real work and must still start the shift's clock over.</remarks>
 public enum IdlePhase
 {
     /// <summary>Inactivity is back under the warning window; the indicator (if any) is quiet.</summary>

@@ -24,6 +24,6 @@ public static class NavItems
                .OrderBy(e => e.Order).ThenBy(e => e.Title, StringComparer.OrdinalIgnoreCase)
                .Select(e => !e.AvailableOffline && !online
                            ? new NavItem(e, false, "Needs a connection to the server")
-                           : new NavItem(e, true))
+                           : new NavItem(e, true, null))
                .ToList();
 }

@@ -18,8 +18,8 @@ public static class ShellStageResolver
         // anyone happened to be signed in.
         if (deviceState == DeviceLifecycleState.Revoked) return ShellStage.Revoked;
         // Either signal is enough: not enrolled locally, or the status seam still reports
-        // Enrolling.
-        if (!isEnrolled || deviceState == DeviceLifecycleState.Enrolling) return ShellStage.Enrollment;
+        // NotEnrolled.
+        if (!isEnrolled || deviceState == DeviceLifecycleState.NotEnrolled) return ShellStage.Enrollment;
         // Lock outranks the cashier check, so the lock screen shows even with no current session.
         if (isLocked) return ShellStage.Locked;
         return hasCashier ? ShellStage.Ready : ShellStage.SignIn;

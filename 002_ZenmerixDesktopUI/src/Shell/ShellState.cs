@@ -83,12 +83,12 @@ public sealed class ShellState : IDisposable
     }
 
     /// <summary>
-    /// With no status service, this is derived: Provisioned once startup is ready and the device is
-    /// enrolled, otherwise Enrolling.
+    /// With no status service, this is derived: Active once startup is ready and the device is
+    /// enrolled, otherwise NotEnrolled.
     /// </summary>
     public DeviceLifecycleState DeviceState =>
         _deviceStatus?.State ?? (_startup.IsReady && _device.IsEnrolled
-            ? DeviceLifecycleState.Provisioned : DeviceLifecycleState.Enrolling);
+            ? DeviceLifecycleState.Active : DeviceLifecycleState.NotEnrolled);
 
     /// <summary>The device-management seam the shell enrolls and revokes through, or
     /// null when none is wired.</summary>

@@ -10,7 +10,7 @@ internal sealed class ItemReplica : ReplicaRow
 {
     public long Id { get; set; }
     public string Name { get; set; } = string.Empty;
-    public string Code { get; set; } = string.Empty;
+    public string? Code { get; set; }
     public string? Barcode { get; set; }
     public string? Sku { get; set; }
     public long? CategoryId { get; set; }

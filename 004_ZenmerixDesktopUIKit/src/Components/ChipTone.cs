@@ -1,6 +1,6 @@
 namespace Zenmerix.Desktop.UI.Kit.Components;
 
-/// <summary>The tone of a <see cref="Chip"/>.</summary>
+/// <summary>The tone of a <see cref="StatusChip"/>.</summary>
 public enum ChipTone
 {
     /// <summary>

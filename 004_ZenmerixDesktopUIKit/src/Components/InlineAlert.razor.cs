@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace Zenmerix.Desktop.UI.Kit.Components;
 
-/// <summary>Inline severity note — Error variant is role="alert" so screen readers announce it.</summary>
+/// <summary>Inline severity note — Danger variant is role="alert" so screen readers announce it.</summary>
 public class InlineAlert : ComponentBase
 {
     [Parameter]
@@ -17,7 +17,7 @@ public class InlineAlert : ComponentBase
     public string? Class { get; set; }
 
     /// <summary>
-    /// Error and Warning both fall through to the alert icon, and any unlisted value does too.
+    /// Danger and Warning both fall through to the alert icon, and any unlisted value does too.
     /// </summary>
     private string IconName => Variant switch
     {
@@ -32,9 +32,9 @@ public class InlineAlert : ComponentBase
         // The variant name lowercased becomes the style class, so renaming an enum member changes
         // its styling hook.
         builder.AddAttribute(1, "class", "nx-alert nx-alert-" + Variant.ToString().ToLowerInvariant() + " " + Class);
-        // Error and Warning are announced at once via role alert; Info and Success use the polite
+        // Danger and Warning are announced at once via role alert; Info and Success use the polite
         // status role.
-        builder.AddAttribute(2, "role", Variant is AlertVariant.Error or AlertVariant.Warning ? "alert" : "status");
+        builder.AddAttribute(2, "role", Variant is AlertVariant.Danger or AlertVariant.Warning ? "alert" : "status");
         builder.AddAttribute(3, "b-y1d0udiw9x");
         builder.OpenComponent<Icon>(4);
         builder.AddComponentParameter(5, "Name", IconName);

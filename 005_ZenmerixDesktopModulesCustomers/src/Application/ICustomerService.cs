@@ -13,10 +13,10 @@ public interface ICustomerDirectory
     /// Either form of CustomerRef is accepted, so a customer whose create is still pending sync can
     /// be fetched by its client id.
     /// </summary>
-    Task<CustomerSummary> GetAsync(CustomerRef customer, CancellationToken ct = default);
+    Task<CustomerSummary?> GetAsync(CustomerRef customer, CancellationToken ct = default);
 
     /// <summary>Returns the walk-in customer.</summary>
-    Task<CustomerSummary> GetWalkInAsync(CancellationToken ct = default);
+    Task<CustomerSummary?> GetWalkInAsync(CancellationToken ct = default);
 
     /// <summary>OpId of this till's pending create for a local client-ref, or null once flushed/absent.</summary>
     Task<Guid?> GetPendingCreateOpIdAsync(Guid clientId, CancellationToken ct = default);

@@ -21,7 +21,7 @@ public static class ApiRoutes
 
     // === Auth & session ===
 
-    /// <summary>POST — email + password + DeviceInfo; returns JWT + user snapshot.</summary>
+    /// <summary>POST (device) — email + password; returns the user snapshot (AuthUserResponse).</summary>
     public const string Login = "api/v1/auth/login";
 
     /// <summary>POST — rotates the refresh token; returns a fresh JWT pair.</summary>
@@ -37,7 +37,7 @@ public static class ApiRoutes
     /// <summary>POST — switches active tenant inside the desktop session.</summary>
     public const string TenantsSwitch = "api/v1/tenants/switch";
 
-    /// <summary>POST — email + password → a long-lived PIN-unlock session. The
+    /// <summary>POST (device) — user id + PIN → the user snapshot. The
     /// ONE online step before a device can accept PIN-only POS logins.</summary>
     public const string PosUnlock = "api/v1/pos/unlock";
 
@@ -45,7 +45,7 @@ public static class ApiRoutes
     public const string PosCashiers = "api/v1/pos/cashiers";
 
     /// <summary>POST — email + password (+ DeviceInfo) → device enrollment
-    /// response (access token + refresh token + outbox guid + policy).</summary>
+    /// response (device id + device secret + device code + tenant + policy).</summary>
     public const string Enroll = "api/v1/desktop/devices/enroll";
 
     /// <summary>GET — authenticated liveness; 401 reason codes

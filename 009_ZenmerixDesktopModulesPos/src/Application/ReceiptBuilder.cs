@@ -30,22 +30,30 @@ public static class ReceiptBuilder
                     Label: "Cash",
                     Amount: tender.Amount,
                     AmountTendered: tender.AmountTendered,
-                    ChangeDue: tender.ChangeDue),
+                    ChangeDue: tender.ChangeDue,
+                    Reference: null),
                 "Credit" => new ReceiptTender(
                     Label: "On credit",
-                    Amount: summary.CreditAmount),
+                    Amount: summary.CreditAmount,
+                    AmountTendered: null,
+                    ChangeDue: null,
+                    Reference: null),
                 _ => new ReceiptTender(
                     Label: tender.ModeOfPayment,
                     Amount: tender.Amount,
+                    AmountTendered: null,
+                    ChangeDue: null,
                     Reference: tender.Reference)
             });
         }
 
         return new Receipt(
-            BusinessName: string.IsNullOrWhiteSpace(company?.Name) ? (fallbackBusinessName ?? "ZENMERIX") : company!.Name,
-            Address: company?.Address,
-            Phone: company?.Phone,
-            Email: company?.Email,
+            CompanyName: string.IsNullOrWhiteSpace(company?.Name)
+                ? (string.IsNullOrWhiteSpace(fallbackBusinessName) ? "ZENMERIX" : fallbackBusinessName)
+                : company!.Name,
+            CompanyAddress: company?.Address,
+            CompanyPhone: company?.Phone,
+            CompanyEmail: company?.Email,
             VatNumber: company?.VatNumber,
             LogoUrl: company?.LogoUrl,
             Footer: company?.ReceiptFooter,
@@ -61,7 +69,7 @@ public static class ReceiptBuilder
                 Quantity: l.Quantity,
                 UnitPrice: l.UnitPrice,
                 LineTotal: l.LineTotal,
-                VatPercent: l.VatPercent)).ToList(),
+                PriceOverridden: l.ListUnitPrice is not null)).ToList(),
             SubTotal: sale.SubTotal,
             DiscountTotal: sale.DiscountTotal,
             VatTotal: sale.VatTotal,

@@ -41,6 +41,6 @@ internal sealed class ReceiptService : IReceiptService
             company,
             currencyCode,
             _device.DeviceCode,
-            settings?.TenantName ?? _device.TenantName);
+            string.IsNullOrWhiteSpace(settings?.TenantName) ? _device.TenantName : settings.TenantName);
     }
 }

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Zenmerix.Desktop.Application.Persistence;
+using Zenmerix.Desktop.Modules.Pos.Domain;
 using Zenmerix.Desktop.Modules.Pos.Persistence;
 
 namespace Zenmerix.Desktop.Modules.Pos.Application;
@@ -116,7 +117,7 @@ internal sealed class SalesHistory : ISalesHistory
                 InvoiceId: sale.InvoiceId,
                 Warnings: ReadWarnings(sale.WarningsJson),
                 RejectionCode: sale.RejectionCode,
-                OpId: sale.OpId,
+                OperationId: sale.OpId,
                 CurrencyId: sale.CurrencyId);
         }, ct);
     }
@@ -135,11 +136,11 @@ internal sealed class SalesHistory : ISalesHistory
             var nonRejected = rows.Where(r => r.SyncState != SaleSyncState.Rejected).ToList();
 
             return new SalesDaySummary(
-                TotalCount: nonRejected.Count,
-                TotalAmount: nonRejected.Sum(r => r.GrandTotal),
+                SaleCount: nonRejected.Count,
+                GrandTotal: nonRejected.Sum(r => r.GrandTotal),
                 PendingCount: rows.Count(r => r.SyncState == SaleSyncState.Pending),
                 RejectedCount: rows.Count(r => r.SyncState == SaleSyncState.Rejected),
-                AttentionCount: rows.Count(r => r.SyncState == SaleSyncState.SyncedWithWarnings));
+                WarningCount: rows.Count(r => r.SyncState == SaleSyncState.SyncedWithWarnings));
         }, ct);
     }
 

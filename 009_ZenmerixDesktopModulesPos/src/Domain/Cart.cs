@@ -127,7 +127,7 @@ public sealed class Cart
 
     /// <summary>Whole-sale totals from the shared money rule, never re-implemented here.</summary>
     public Zenmerix.Sync.Contracts.SaleMath.Totals Totals =>
-        Zenmerix.Sync.Contracts.SaleMath.Header(_lines.Select(l => l.Amounts), discountTotal: 0m);
+        Zenmerix.Sync.Contracts.SaleMath.Header(_lines.Select(l => l.Amounts));
 
     /// <summary>Rebuilds a cart from durable storage without re-running per-line add/override rules.</summary>
     /// <remarks>Same rationale as <see cref="CartLine.Restore"/>: recovery, not business mutation.</remarks>

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Zenmerix.Desktop.Modules.Pos.Carts;
 
 namespace Zenmerix.Desktop.Modules.Pos.Persistence;
 

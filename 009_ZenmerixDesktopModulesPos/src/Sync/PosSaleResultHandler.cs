@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Desktop.Modules.Pos.Application;
+using Zenmerix.Desktop.Modules.Pos.Domain;
 using Zenmerix.Desktop.Modules.Pos.Persistence;
 using Zenmerix.Sync.Contracts.Payloads;
 
@@ -34,10 +35,10 @@ internal sealed class PosSaleResultHandler : IOutboxResultHandler
         if (sale == null) return;
 
         var warnings = result.Warnings ?? [];
-        // A sale counts as AppliedWithWarnings if any warning came back, even when the status
+        // A sale counts as SyncedWithWarnings if any warning came back, even when the status
         // string says plain success.
         sale.SyncState = warnings.Count > 0 || result.Status == "AppliedWithWarnings"
-            ? SaleSyncState.AppliedWithWarnings : SaleSyncState.Applied;
+            ? SaleSyncState.SyncedWithWarnings : SaleSyncState.Synced;
 
         // NumberStyles.None rejects signs, whitespace and separators. An id that does not parse
         // leaves any earlier InvoiceId unchanged.
@@ -94,7 +95,7 @@ internal sealed class PosSaleResultHandler : IOutboxResultHandler
             var payload = SyncJson.Deserialize<PosSaleV1>(operation.PayloadJson);
             sale = await set.FindAsync(new object[] { payload.SaleId }, ct);
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or ArgumentNullException)
         {
         }
 

@@ -102,7 +102,7 @@ public partial class CustomerPicker
                 await Task.Delay(150, cts.Token);
             }
 
-            var found = await Directory!.SearchAsync(_text, limit: 20, cts.Token);
+            var found = await Directory!.SearchAsync(_text, take: 20, cts.Token);
             // This search's own token is checked, not _pending, so a slower result from a search
             // already superseded never overwrites newer results.
             if (cts.IsCancellationRequested)

@@ -43,7 +43,7 @@ public class SaleStateChip : ComponentBase
                 break;
             case SaleSyncState.SyncedWithWarnings:
                 __builder.OpenComponent<StatusChip>(9);
-                __builder.AddComponentParameter(10, "Tone", ChipTone.Accent);
+                __builder.AddComponentParameter(10, "Tone", ChipTone.Info);
                 __builder.AddComponentParameter(11, "Title", "Synced — the server flagged something to review");
                 __builder.AddAttribute(12, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
                     __builder2.AddMarkupContent(13, "Synced · review");
