@@ -10,6 +10,9 @@ using Zenmerix.Desktop.WebHost;
 using Zenmerix.Desktop.WebHost.Components;
 
 var builder = WebApplication.CreateBuilder(args);
+// Serves the Razor libraries' _content/ files when run from the build output.
+builder.WebHost.UseStaticWebAssets();
+builder.Logging.AddFilter("Microsoft.EntityFrameworkCore", LogLevel.Warning);
 
 // Settings: Zenmerix:DataDirectory, Zenmerix:SecretsDirectory (default: beside the data folder,
 // never inside it) and Zenmerix:ServerBaseUrl.
