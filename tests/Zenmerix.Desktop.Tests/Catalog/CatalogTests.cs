@@ -2,7 +2,8 @@ using Zenmerix.Desktop.Modules.Catalog;
 using Zenmerix.Desktop.Modules.Catalog.Application;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;
-using static Zenmerix.Desktop.Tests.Catalog.ModuleHost;
+using Zenmerix.Desktop.Tests.TestSupport;
+using static Zenmerix.Desktop.Tests.TestSupport.LocalDbHost;
 
 namespace Zenmerix.Desktop.Tests.Catalog;
 
@@ -18,9 +19,9 @@ public sealed class CatalogTests
     private static EntityChange Category(long id, string name) => Upsert(SyncEntities.Category, id, new CategorySyncDto { Id = id, Name = name });
 
     /// <summary>A catalog pulled into the local database through the module's own handlers.</summary>
-    private static async Task<ModuleHost> StockedAsync()
+    private static async Task<LocalDbHost> StockedAsync()
     {
-        var host = await StartAsync(new CatalogModule());
+        var host = await StartAsync();
         await host.ApplyAsync(SyncEntities.Category, 1, Category(10, "Drinks"), Category(11, "Snacks"));
         await host.ApplyAsync(SyncEntities.Item, 1,
             Item(1, "Cola 330ml", code: "COLA-1", barcode: "5449000000996", category: 10),
@@ -67,7 +68,7 @@ public sealed class CatalogTests
     [Fact]
     public async Task Item_and_category_handlers_apply_delete_and_prune_after_a_complete_snapshot()
     {
-        await using var host = await StartAsync(new CatalogModule());
+        await using var host = await StartAsync();
         await host.ApplyAsync(SyncEntities.Category, 1, Category(10, "Drinks"), Category(11, "Snacks"));
         // Items without a code are stored; a change with a bad id is skipped, the rest applies.
         await host.ApplyAsync(SyncEntities.Item, 1, Item(1, "Cola"), Item(2, "Water"), Item(3, "Crisps"), Item(-1, "Bad"));

@@ -3,11 +3,11 @@ using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Desktop.Modules.Customers;
 using Zenmerix.Desktop.Modules.Customers.Application;
-using Zenmerix.Desktop.Tests.Catalog;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;
 using Zenmerix.Sync.Contracts.Payloads;
-using static Zenmerix.Desktop.Tests.Catalog.ModuleHost;
+using Zenmerix.Desktop.Tests.TestSupport;
+using static Zenmerix.Desktop.Tests.TestSupport.LocalDbHost;
 
 namespace Zenmerix.Desktop.Tests.Customers;
 
@@ -16,17 +16,17 @@ public sealed class CustomerTests
     private static EntityChange Customer(long id, string name, string? phone = null, bool walkIn = false) =>
         Upsert(SyncEntities.Customer, id, new CustomerSyncDto { Id = id, Name = name, Phone = phone, IsWalkIn = walkIn });
 
-    private static async Task<ModuleHost> SignedInAsync(params string[] permissions)
+    private static async Task<LocalDbHost> SignedInAsync(params string[] permissions)
     {
-        var host = await StartAsync(new CustomersModule());
-        await host.SignInAsync(permissions);
+        var host = await StartAsync();
+        await host.EnrollAndSignInAsync(permissions);
         return host;
     }
 
     [Fact]
     public async Task Customer_handler_applies_deletes_and_prunes_and_search_leaves_out_the_walk_in()
     {
-        await using var host = await StartAsync(new CustomersModule());
+        await using var host = await StartAsync();
         await host.ApplyAsync(SyncEntities.Customer, 1,
             Customer(1, "Ama Mensah"), Customer(2, "Walk-in", walkIn: true), Customer(3, "Kofi Owusu"), Customer(4, "Yaw Darko"));
         // Generation 2, a complete snapshot: 1 changed, 3 deleted, 4 not sent.

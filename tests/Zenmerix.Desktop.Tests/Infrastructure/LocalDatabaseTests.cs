@@ -11,6 +11,8 @@ using Zenmerix.Desktop.Infrastructure.Persistence;
 using Zenmerix.Desktop.Infrastructure.Time;
 using Zenmerix.Sync.Contracts;
 
+using Zenmerix.Desktop.Tests.TestSupport;
+
 namespace Zenmerix.Desktop.Tests.Infrastructure;
 
 public sealed class LocalDatabaseTests

@@ -5,6 +5,8 @@ using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;
 
+using Zenmerix.Desktop.Tests.TestSupport;
+
 namespace Zenmerix.Desktop.Tests.Infrastructure;
 
 public sealed class ReferenceDataTests

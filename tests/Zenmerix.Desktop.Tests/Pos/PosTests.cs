@@ -7,9 +7,11 @@ using Zenmerix.Desktop.Infrastructure.Identity;
 using Zenmerix.Desktop.Modules.Catalog.Application;
 using Zenmerix.Desktop.Modules.Pos.Application;
 using Zenmerix.Desktop.Modules.Pos.Domain;
-using Zenmerix.Desktop.Tests.Infrastructure;
+using Zenmerix.Desktop.Tests.TestSupport;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Payloads;
+
+using Zenmerix.Desktop.Tests.TestSupport;
 
 namespace Zenmerix.Desktop.Tests.Pos;
 

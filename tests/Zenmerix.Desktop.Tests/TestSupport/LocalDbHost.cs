@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Application.Session;
 using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Desktop.Composition;
@@ -10,8 +11,9 @@ using Zenmerix.Desktop.Infrastructure;
 using Zenmerix.Desktop.Infrastructure.Identity;
 using Zenmerix.Desktop.Infrastructure.Persistence;
 using Zenmerix.Desktop.WebHost;
+using Zenmerix.Sync.Contracts;
 
-namespace Zenmerix.Desktop.Tests.Infrastructure;
+namespace Zenmerix.Desktop.Tests.TestSupport;
 
 /// <summary>
 /// Infrastructure and the modules registered as the program registers them, with the WebHost's platform stand-ins,
@@ -63,15 +65,40 @@ internal sealed class LocalDbHost : IAsyncDisposable
         return host;
     }
 
-    /// <summary>Enrolls the device and signs a cashier in, as the enrollment and auth services do.</summary>
-    public async Task EnrollAndSignInAsync()
+    /// <summary>
+    /// Enrolls the device and signs a cashier in, as the enrollment and auth services do, holding
+    /// <paramref name="permissions"/> ("Item Cart" when none are given).
+    /// </summary>
+    public async Task EnrollAndSignInAsync(params string[] permissions)
     {
         await Get<ISecretStore>().SetAsync(SecretKeys.DeviceSecret, $"{DeviceId}:{new string('s', 40)}");
         await Get<DeviceContext>().SetEnrollmentAsync(
             new DeviceEnrollment(DeviceId, "T02", "tenant-1", "Tenant One", new Uri("https://server.test/")));
         Get<CurrentSession>().SignIn(new CashierSession("user-1", "Ana Lopez", null,
-            new HashSet<string> { "Item Cart" }, AuthMethod.PasswordOnline, DateTime.UtcNow, DateTime.UtcNow));
+            permissions.Length == 0 ? ["Item Cart"] : permissions.ToHashSet(), AuthMethod.PasswordOnline, DateTime.UtcNow, DateTime.UtcNow));
     }
+
+    /// <summary>Applies one pull page to the handler for <paramref name="entity"/>, as the pull engine does.</summary>
+    public Task ApplyAsync(string entity, long generation, params EntityChange[] changes) =>
+        Get<ILocalDatabase>().WriteAsync(async scope =>
+        {
+            await Services.GetServices<ISyncEntityHandler>().Single(h => h.Entity == entity)
+                .ApplyAsync(changes, generation, scope, default);
+            return true;
+        });
+
+    /// <summary>Prunes every handler after a complete snapshot of <paramref name="generation"/>.</summary>
+    public Task PruneAsync(long generation) =>
+        Get<ILocalDatabase>().WriteAsync(async scope =>
+        {
+            foreach (var handler in Services.GetServices<ISyncEntityHandler>()) await handler.PruneAsync(generation, scope, default);
+            return true;
+        });
+
+    public static EntityChange Upsert(string entity, object id, object dto) =>
+        new() { Entity = entity, Id = id.ToString()!, Op = ChangeOps.Upsert, DataJson = SyncJson.Serialize(dto) };
+
+    public static EntityChange Delete(string entity, long id) => new() { Entity = entity, Id = id.ToString(), Op = ChangeOps.Delete };
 
     /// <summary>Stops this host and starts a new one on the same folder, as the next run of the till would.</summary>
     public async Task<LocalDbHost> RestartAsync(TimeProvider? time = null)
