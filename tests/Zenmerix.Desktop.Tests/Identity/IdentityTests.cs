@@ -1,6 +1,5 @@
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Time.Testing;
 using Zenmerix.Desktop.Application.Identity;
 using Zenmerix.Desktop.Application.Session;
 using Zenmerix.Desktop.Core.Abstractions;
@@ -51,7 +50,7 @@ public sealed class IdentityTests
     [Fact]
     public async Task Password_sign_in_goes_offline_only_for_someone_known_here_and_only_within_the_window()
     {
-        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var time = new ShiftedClock();
         await using var server = new StandInServer();
         await using var till = await TillHost.StartAsync(server: server, configure: s => s.AddSingleton<TimeProvider>(time));
         var auth = till.Get<IAuthService>();
@@ -62,12 +61,12 @@ public sealed class IdentityTests
         Assert.Null(till.Get<ICurrentSession>().Current);
 
         server.Offline = true;
-        time.Advance(TimeSpan.FromHours(167));
+        time.Offset = TimeSpan.FromHours(167);
         var offline = await auth.SignInWithPasswordAsync(" Amina@Harbour.test ", "Amina#123");
         Assert.Equal(AuthMethod.PasswordOffline, offline.Value.Method);
         Assert.Equal(AuthErrorCodes.InvalidCredentials, (await auth.SignInWithPasswordAsync("amina@harbour.test", "Brian#123")).Error?.Code);
         Assert.Equal(AuthErrorCodes.OfflineNotAvailable, (await auth.SignInWithPasswordAsync("brian@harbour.test", "Brian#123")).Error?.Code);
-        time.Advance(TimeSpan.FromHours(2));
+        time.Offset = TimeSpan.FromHours(169);
         Assert.Equal(AuthErrorCodes.OfflineExpired, (await auth.SignInWithPasswordAsync("amina@harbour.test", "Amina#123")).Error?.Code);
 
         server.Offline = false;
@@ -116,7 +115,7 @@ public sealed class IdentityTests
     [Fact]
     public async Task Offline_pin_works_only_after_an_online_one_and_repeated_failures_lock_it_until_a_password_sign_in()
     {
-        var time = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var time = new ShiftedClock();
         await using var server = new StandInServer();
         await using var till = await TillHost.StartAsync(server: server, configure: s => s.AddSingleton<TimeProvider>(time));
         await TillScreens.EnrollAndSignInAsync(till);
@@ -138,9 +137,10 @@ public sealed class IdentityTests
         }
         Assert.Equal(AuthErrorCodes.PinLocked, (await Wrong())?.Code);
         Assert.Equal(AuthErrorCodes.PinLocked, (await auth.UnlockWithPinAsync("u-amina", "1234")).Error?.Code);
-        Assert.Equal(time.GetUtcNow().UtcDateTime.AddMinutes(15), Locked(await auth.GetLockScreenCashiersAsync()));
+        var lockedFor = Locked(await auth.GetLockScreenCashiersAsync()) - time.GetUtcNow().UtcDateTime;
+        Assert.InRange(lockedFor!.Value, TimeSpan.FromMinutes(14), TimeSpan.FromMinutes(15));
 
-        time.Advance(TimeSpan.FromMinutes(16));
+        time.Offset = TimeSpan.FromMinutes(16);
         for (var i = 0; i < 4; i++) Assert.Equal(AuthErrorCodes.InvalidPin, (await Wrong())?.Code);
         Assert.Equal(AuthErrorCodes.PinLocked, (await Wrong())?.Code);
         Assert.Equal(DateTime.MaxValue, Locked(await auth.GetLockScreenCashiersAsync()));

@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Zenmerix.Desktop.Application.Identity;
 using Zenmerix.Desktop.Application.Modules;
 using Zenmerix.Desktop.Application.Session;
+using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Desktop.Tests.TestSupport;
 using Zenmerix.Desktop.UI.Layout;
 using Zenmerix.Desktop.UI.Shell;
@@ -64,6 +65,17 @@ internal static class TillScreens
         Assert.True(enrolled.IsSuccess, enrolled.Error?.Message);
         var signedIn = await till.Get<IAuthService>().SignInWithPasswordAsync(email, password);
         Assert.True(signedIn.IsSuccess, signedIn.Error?.Message);
-        Assert.True(await till.Get<Application.Sync.ISyncCoordinator>().SyncNowAsync());
+        Assert.True(await till.Get<ISyncCoordinator>().SyncNowAsync());
     }
+}
+
+/// <summary>
+/// The system clock moved by <see cref="Offset"/>: jumping hours ahead fires no timers on the way,
+/// as advancing a fake clock would (once per period of every background loop).
+/// </summary>
+internal sealed class ShiftedClock : TimeProvider
+{
+    public TimeSpan Offset { get; set; }
+
+    public override DateTimeOffset GetUtcNow() => System.GetUtcNow() + Offset;
 }
