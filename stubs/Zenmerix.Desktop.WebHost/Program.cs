@@ -1,7 +1,6 @@
 // Stand-in for the MAUI host (001) and its BlazorWebView, for machines without MAUI: an ASP.NET
 // Core Blazor Server app that registers the platform stand-ins, composes the till exactly as
 // MauiProgram does, renders Routes and runs DesktopLifecycle. Not part of the product.
-using Zenmerix.Desktop.Application.Updates;
 using Zenmerix.Desktop.Composition;
 using Zenmerix.Desktop.Core.Abstractions;
 using Zenmerix.Desktop.Maui.Services;
@@ -25,7 +24,7 @@ builder.Services.AddSingleton<IAppPaths>(paths);
 builder.Services.AddSingleton<ISecretStore>(new FileSecretStore(secrets));
 builder.Services.AddSingleton<INetworkStatus, AlwaysOnlineNetworkStatus>();
 builder.Services.AddSingleton<IAppInfo, ProcessAppInfo>();
-builder.Services.AddSingleton<IUpdateEngine>(sp => new DisabledUpdateEngine(sp.GetRequiredService<IAppInfo>().AppVersion));
+// No IUpdateEngine: Infrastructure falls back to DisabledUpdateEngine (MauiProgram registers Velopack's).
 
 builder.Services.AddZenmerixDesktop(new ZenmerixDesktopOptions
 {

@@ -52,7 +52,6 @@ static Device Caller(HttpContext context) => (Device)context.Items[typeof(Device
 
 device.MapPost("api/v1/auth/login", (HttpContext c, LoginRequest request) => state.Login(Caller(c), request));
 device.MapPost("api/v1/pos/unlock", (HttpContext c, PosUnlockRequest request) => state.PosUnlock(Caller(c), request));
-device.MapGet("api/v1/desktop/ping", (HttpContext c) => state.Ping(Caller(c)));
 device.MapPost("api/v1/desktop/heartbeat", (HttpContext c, HeartbeatRequest request) => state.Heartbeat(Caller(c), request));
 device.MapPost("api/v1/desktop/sync/push", (HttpContext c, PushRequest request) => state.Push(Caller(c), request));
 device.MapGet("api/v1/desktop/sync/pull", (HttpContext c, string? cursor, int? take) => state.Pull(Caller(c), cursor, take));

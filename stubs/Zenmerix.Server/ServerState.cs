@@ -213,8 +213,6 @@ public sealed class ServerState
 
     // === Device calls ===
 
-    public PingResponse Ping(Device device) => new() { ServerTimeUtc = Now, DeviceStatus = DeviceStatuses.Active };
-
     /// <summary>Keeps the reported intervals and app sessions and acknowledges every one.</summary>
     public HeartbeatResponse Heartbeat(Device device, HeartbeatRequest request)
     {

@@ -155,7 +155,7 @@ public class IdleLockGuard : ComponentBase, IAsyncDisposable
 
         // Active to Active skips rendering, so a quiet page costs nothing per tick. Any other case
         // renders: a phase change, or every tick while the warning is up so the countdown moves
-        // (for example 10, 9, 8).
+        // (for example 30, 29, 28).
         if (_eval.Phase != previous || previous != IdlePhase.Active)
         {
             StateHasChanged();

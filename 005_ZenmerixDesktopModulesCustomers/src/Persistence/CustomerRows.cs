@@ -1,5 +1,6 @@
 using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Modules.Customers.Application;
+using Zenmerix.Desktop.Modules.Customers.Domain;
 using Zenmerix.Sync.Contracts.Entities;
 
 namespace Zenmerix.Desktop.Modules.Customers.Persistence;
@@ -26,20 +27,18 @@ internal sealed class CustomerReplica : ReplicaRow
     public void Apply(CustomerSyncDto dto)
     {
         Name = dto.Name?.Trim() ?? string.Empty;
-        CompanyName = Blank(dto.CompanyName);
-        Phone = Blank(dto.Phone);
-        Email = Blank(dto.Email);
+        CompanyName = CustomerRules.Clean(dto.CompanyName);
+        Phone = CustomerRules.Clean(dto.Phone);
+        Email = CustomerRules.Clean(dto.Email);
         IsWalkIn = dto.IsWalkIn;
         CreditAllowed = dto.CreditAllowed;
-        LifecycleStatus = Blank(dto.LifecycleStatus);
+        LifecycleStatus = CustomerRules.Clean(dto.LifecycleStatus);
         Active = dto.Active;
     }
 
     public CustomerSummary ToSummary() => new(
         CustomerRef.Server(Id), Name, CompanyName, Phone, Email, IsWalkIn, CreditAllowed,
         IsLocal: false, CustomerSyncState.Synced, LifecycleStatus);
-
-    private static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }
 
 /// <summary>

@@ -69,7 +69,7 @@ internal sealed class HeartbeatService : IDesktopBackgroundService
                 }
             }
 
-            var policy = await _db.ReadAsync(db => db.GetSettingAsync<DevicePolicy>(SettingKeys.Policy, ct), ct) ?? new DevicePolicy();
+            var policy = await _db.ReadAsync(db => db.GetPolicyAsync(ct), ct);
             await Task.Delay(_options.HeartbeatIntervalOverride ?? TimeSpan.FromSeconds(policy.HeartbeatIntervalSeconds), _time, ct);
         }
     }

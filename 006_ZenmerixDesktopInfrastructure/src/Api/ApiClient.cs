@@ -54,9 +54,6 @@ public sealed class ApiClient
     public Task<Result<AuthUserResponse>> PosUnlockAsync(PosUnlockRequest request, CancellationToken ct = default)
         => SendAsync<AuthUserResponse>(HttpMethod.Post, null, ApiRoutes.PosUnlock, request, Auth.UserOnDevice, ct);
 
-    public async Task<Result<PingResponse>> PingAsync(CancellationToken ct = default)
-        => Observe(await SendAsync<PingResponse>(HttpMethod.Get, null, ApiRoutes.Ping, null, Auth.Device, ct), r => r.ServerTimeUtc);
-
     public async Task<Result<HeartbeatResponse>> HeartbeatAsync(HeartbeatRequest request, CancellationToken ct = default)
         => Observe(await SendAsync<HeartbeatResponse>(HttpMethod.Post, null, ApiRoutes.Heartbeat, request, Auth.Device, ct), r => r.ServerTimeUtc);
 
@@ -157,20 +154,11 @@ public sealed class ApiClient
         }
     }
 
-    /// <summary>
-    /// The stored credential is <c>{deviceId}:{secret}</c>; a bare secret is paired with the
-    /// device context's id.
-    /// </summary>
+    /// <summary>The stored credential, <c>{deviceId}:{secret}</c> as enrollment wrote it.</summary>
     private async Task<string?> DeviceCredentialAsync(CancellationToken ct)
     {
         var stored = await _secrets.GetAsync(SecretKeys.DeviceSecret, ct);
-        if (SyncProtocol.TryParseDeviceCredential(stored, out _, out _))
-        {
-            return stored;
-        }
-        return stored is { Length: > 0 } && _device.DeviceId is { } id
-            ? SyncProtocol.FormatDeviceCredential(id, stored)
-            : null;
+        return SyncProtocol.TryParseDeviceCredential(stored, out _, out _) ? stored : null;
     }
 
     private static async Task<Error> FailureAsync(HttpResponseMessage response, bool userEndpoint, CancellationToken ct)

@@ -169,7 +169,7 @@ public sealed class AuthService : IAuthService
                 credential?.PinHash is not null && !Expired(credential, policy),
                 credential is null ? null
                     : credential.PinHardLocked ? DateTime.MaxValue
-                    : credential.PinLockoutEndUtc is { } until ? DateTime.SpecifyKind(until, DateTimeKind.Utc) : null);
+                    : credential.PinLockoutEndUtc);
         })];
     }
 
@@ -228,7 +228,7 @@ public sealed class AuthService : IAuthService
         AuthMethod method, DateTime lastOnline)
     {
         var session = new CashierSession(userId, displayName, email, permissions.ToHashSet(StringComparer.Ordinal), method,
-            UtcNow, DateTime.SpecifyKind(lastOnline, DateTimeKind.Utc));
+            UtcNow, lastOnline);
         _session.SignIn(session);
         return session;
     }
@@ -268,7 +268,7 @@ public sealed class AuthService : IAuthService
         UtcNow - credential.LastOnlineVerificationUtc > TimeSpan.FromHours(policy.MaxOfflineHours);
 
     private Task<DevicePolicy> PolicyAsync(CancellationToken ct) =>
-        _db.ReadAsync(async db => await db.GetSettingAsync<DevicePolicy>(SettingKeys.Policy, ct) ?? new DevicePolicy(), ct);
+        _db.ReadAsync(db => db.GetPolicyAsync(ct), ct);
 
     private static string Normalize(string email) => email.Trim().ToUpperInvariant();
 
@@ -292,17 +292,8 @@ public sealed class AuthService : IAuthService
         await _pepperGate.WaitAsync(ct);
         try
         {
-            if (_pepper is null)
-            {
-                var stored = await _secrets.GetAsync(SecretKeys.VerifierPepper, ct);
-                if (string.IsNullOrEmpty(stored))
-                {
-                    stored = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-                    await _secrets.SetAsync(SecretKeys.VerifierPepper, stored, ct);
-                }
-                _pepper = Convert.FromBase64String(stored);
-            }
-            return _pepper;
+            return _pepper ??= Convert.FromBase64String(
+                await _secrets.GetOrCreateAsync(SecretKeys.VerifierPepper, SecretStoreExtensions.NewRandomKey, ct));
         }
         finally
         {

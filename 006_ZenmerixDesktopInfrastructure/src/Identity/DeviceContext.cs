@@ -37,8 +37,6 @@ public sealed class DeviceContext : IDeviceContext
     /// <summary>Fires when the enrollment is loaded, set or cleared.</summary>
     public event EventHandler? Changed;
 
-    internal DeviceEnrollment? Enrollment => _enrollment;
-
     /// <summary>
     /// Restores the enrollment at start-up. An enrollment whose device secret is gone from the
     /// secret store cannot talk to the server, so it counts as not enrolled.

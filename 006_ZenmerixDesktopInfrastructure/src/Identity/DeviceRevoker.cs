@@ -11,7 +11,7 @@ namespace Zenmerix.Desktop.Infrastructure.Identity;
 
 /// <summary>
 /// The one place a server-side revocation lands, whoever noticed it: a device call answered
-/// <c>device_revoked</c> (<see cref="ObserveAsync"/>) or a ping/heartbeat reporting
+/// <c>device_revoked</c> (<see cref="ObserveAsync"/>) or a heartbeat reporting
 /// <see cref="DeviceStatuses.Revoked"/> (<see cref="RevokeAsync"/>). The pending outbox operations
 /// are exported to <c>exports/unsynced-{timestamp}.json</c> in the data folder, then the device
 /// status moves to Revoked with that path and raises Changed. Repeating it does nothing.

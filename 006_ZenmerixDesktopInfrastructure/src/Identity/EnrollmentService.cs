@@ -62,7 +62,7 @@ public sealed class EnrollmentService : IEnrollmentService
                 OsVersion = _appInfo.OsVersion,
                 MachineName = _appInfo.MachineName,
             },
-            InstallationId = await InstallationIdAsync(ct),
+            InstallationId = await _secrets.GetOrCreateAsync(SecretKeys.InstallationId, () => Guid.NewGuid().ToString("D"), ct),
         };
         var answer = await _services.GetRequiredService<ApiClient>().EnrollAsync(serverBaseUrl, request, ct);
         if (!answer.IsSuccess) return Map(answer.Error!);
@@ -98,16 +98,6 @@ public sealed class EnrollmentService : IEnrollmentService
         }, ct);
         await _device.ClearEnrollmentAsync(ct);
         await _status.ClearAsync(ct);
-    }
-
-    /// <summary>The stable id of this installation, made once.</summary>
-    private async Task<string> InstallationIdAsync(CancellationToken ct)
-    {
-        var id = await _secrets.GetAsync(SecretKeys.InstallationId, ct);
-        if (!string.IsNullOrEmpty(id)) return id;
-        id = Guid.NewGuid().ToString("D");
-        await _secrets.SetAsync(SecretKeys.InstallationId, id, ct);
-        return id;
     }
 
     /// <summary>The wizard's codes: a server out of reach is offline; a locked account is locked_out.</summary>

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Zenmerix.Desktop.Core.Abstractions;
 
@@ -61,19 +60,9 @@ public sealed class LocalDatabaseFile
     {
         if (!Encrypted || _key is not null) return;
 
-        var key = await _secrets.GetAsync(SecretKeys.DatabaseKey, ct);
-        if (string.IsNullOrEmpty(key))
-        {
-            if (File.Exists(Path))
-            {
-                throw new InvalidOperationException(
-                    $"The local database at '{Path}' is encrypted but its key is missing from the secret store.");
-            }
-
-            key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-            await _secrets.SetAsync(SecretKeys.DatabaseKey, key, ct);
-        }
-
-        _key = key;
+        _key = await _secrets.GetOrCreateAsync(SecretKeys.DatabaseKey, () => File.Exists(Path)
+            ? throw new InvalidOperationException(
+                $"The local database at '{Path}' is encrypted but its key is missing from the secret store.")
+            : SecretStoreExtensions.NewRandomKey(), ct);
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Zenmerix.Desktop.Application.Persistence;
+using Zenmerix.Sync.Contracts;
 
 namespace Zenmerix.Desktop.Infrastructure.Persistence;
 
@@ -15,6 +16,10 @@ internal static class LocalSettings
         var json = await db.Set<LocalSetting>().Where(s => s.Key == key).Select(s => s.Value).FirstOrDefaultAsync(ct);
         return json is null ? default : SyncJson.Deserialize<T>(json);
     }
+
+    /// <summary>The stored <see cref="SettingKeys.Policy"/>, or the defaults before the server has sent one.</summary>
+    public static async Task<DevicePolicy> GetPolicyAsync(this DbContext db, CancellationToken ct = default) =>
+        await db.GetSettingAsync<DevicePolicy>(SettingKeys.Policy, ct) ?? new DevicePolicy();
 
     public static async Task SetSettingAsync<T>(this IWriteScope scope, string key, T value, CancellationToken ct = default)
     {

@@ -34,9 +34,7 @@ public sealed class HlcProvider
         {
             if (_clock?.Node == node) return;
             var last = _clock?.Last;
-            var resume = last is { } l && (restoreFrom is not { } r || (l.WallMs, l.Counter).CompareTo((r.WallMs, r.Counter)) > 0)
-                ? l
-                : restoreFrom;
+            var resume = last is { } l && (restoreFrom is not { } r || l > r) ? l : restoreFrom;
             _clock = new HybridLogicalClock(node, _time, resume);
         }
     }

@@ -44,5 +44,5 @@ public sealed record ReceiptLine(string ItemName, int Quantity, decimal UnitPric
 
 /// <summary>One receipt tender row, optionally carrying the tendered amount &amp; the change given, and an
 /// external reference.</summary>
-public sealed record ReceiptTender(string Label, decimal Amount, decimal? AmountTendered, decimal? ChangeDue,
-    string? Reference);
+public sealed record ReceiptTender(string Label, decimal Amount, decimal? AmountTendered = null, decimal? ChangeDue = null,
+    string? Reference = null);

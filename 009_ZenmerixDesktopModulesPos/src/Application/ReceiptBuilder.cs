@@ -30,27 +30,19 @@ public static class ReceiptBuilder
                     Label: "Cash",
                     Amount: tender.Amount,
                     AmountTendered: tender.AmountTendered,
-                    ChangeDue: tender.ChangeDue,
-                    Reference: null),
+                    ChangeDue: tender.ChangeDue),
                 "Credit" => new ReceiptTender(
                     Label: "On credit",
-                    Amount: summary.CreditAmount,
-                    AmountTendered: null,
-                    ChangeDue: null,
-                    Reference: null),
+                    Amount: summary.CreditAmount),
                 _ => new ReceiptTender(
                     Label: tender.ModeOfPayment,
                     Amount: tender.Amount,
-                    AmountTendered: null,
-                    ChangeDue: null,
                     Reference: tender.Reference)
             });
         }
 
         return new Receipt(
-            CompanyName: string.IsNullOrWhiteSpace(company?.Name)
-                ? (string.IsNullOrWhiteSpace(fallbackBusinessName) ? "ZENMERIX" : fallbackBusinessName)
-                : company!.Name,
+            CompanyName: string.IsNullOrWhiteSpace(company?.Name) ? (fallbackBusinessName ?? "ZENMERIX") : company!.Name,
             CompanyAddress: company?.Address,
             CompanyPhone: company?.Phone,
             CompanyEmail: company?.Email,

@@ -1,4 +1,3 @@
-using Zenmerix.Desktop.Modules.Catalog;
 using Zenmerix.Desktop.Modules.Catalog.Application;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;

@@ -1,7 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Application.Sync;
-using Zenmerix.Desktop.Modules.Customers;
 using Zenmerix.Desktop.Modules.Customers.Application;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;

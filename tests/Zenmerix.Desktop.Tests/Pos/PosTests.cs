@@ -1,17 +1,13 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
 using Zenmerix.Desktop.Application.Persistence;
-using Zenmerix.Desktop.Application.Session;
 using Zenmerix.Desktop.Application.Sync;
-using Zenmerix.Desktop.Infrastructure.Identity;
 using Zenmerix.Desktop.Modules.Catalog.Application;
 using Zenmerix.Desktop.Modules.Pos.Application;
 using Zenmerix.Desktop.Modules.Pos.Domain;
 using Zenmerix.Desktop.Tests.TestSupport;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Payloads;
-
-using Zenmerix.Desktop.Tests.TestSupport;
 
 namespace Zenmerix.Desktop.Tests.Pos;
 
@@ -31,9 +27,7 @@ public sealed class PosTests
     private static async Task<LocalDbHost> StartAsync(FakeTimeProvider? time = null, params string[] permissions)
     {
         var host = await LocalDbHost.StartAsync(time: time ?? new FakeTimeProvider(Noon));
-        await host.EnrollAndSignInAsync();
-        host.Get<CurrentSession>().SignIn(new CashierSession("user-1", "Ana Lopez", null,
-            new HashSet<string>(permissions.Append("Item Cart")), AuthMethod.PasswordOnline, Noon, Noon));
+        await host.EnrollAndSignInAsync([.. permissions, "Item Cart"]);
         return host;
     }
 
