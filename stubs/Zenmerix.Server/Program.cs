@@ -61,6 +61,13 @@ app.MapPost("admin/devices/{deviceId:guid}/revoke", (Guid deviceId) => state.Rev
     ? Results.Ok(new { DeviceId = deviceId, Revoked = true })
     : Results.NotFound(new ErrorResponse { Code = "not_found", Message = "No such device." }));
 
+// Stand-in for the real server's admin screen: pause or resume a business's desktop tills.
+IResult PauseDesktop(string tenantId, bool paused) => state.SetDesktopPaused(tenantId, paused)
+    ? Results.Ok(new { TenantId = tenantId, DesktopPaused = paused })
+    : Results.NotFound(new ErrorResponse { Code = "not_found", Message = "No such business." });
+app.MapPost("admin/tenants/{tenantId}/desktop/pause", (string tenantId) => PauseDesktop(tenantId, true));
+app.MapPost("admin/tenants/{tenantId}/desktop/resume", (string tenantId) => PauseDesktop(tenantId, false));
+
 app.Run();
 
 public partial class Program;

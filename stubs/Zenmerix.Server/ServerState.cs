@@ -175,6 +175,7 @@ public sealed class ServerState
     {
         lock (_gate)
         {
+            RefuseWhilePaused(device);
             return Member(device, CheckPassword(request.Email, request.Password));
         }
     }
@@ -187,6 +188,7 @@ public sealed class ServerState
     {
         lock (_gate)
         {
+            RefuseWhilePaused(device);
             var user = _users.FirstOrDefault(u => u.Id == request.UserId)
                 ?? throw new ApiException(404, "not_found", "No such user.");
             var answer = Member(device, user);
@@ -213,7 +215,10 @@ public sealed class ServerState
 
     // === Device calls ===
 
-    /// <summary>Keeps the reported intervals and app sessions and acknowledges every one.</summary>
+    /// <summary>
+    /// Keeps the reported intervals and app sessions and acknowledges every one; the device status
+    /// is ModuleDisabled while the business's desktop module is paused.
+    /// </summary>
     public HeartbeatResponse Heartbeat(Device device, HeartbeatRequest request)
     {
         lock (_gate)
@@ -229,7 +234,7 @@ public sealed class ServerState
                 AckedAppSessionIds = [.. request.AppSessions.Select(s => s.Id)],
                 Policy = tenant.Seed.Policy,
                 PullRequested = tenant.Rows.Values.Max(r => r.Seq) > device.LastPulledSeq,
-                DeviceStatus = DeviceStatuses.Active,
+                DeviceStatus = tenant.DesktopPaused ? DeviceStatuses.ModuleDisabled : DeviceStatuses.Active,
             };
         }
     }
@@ -241,6 +246,7 @@ public sealed class ServerState
             throw new ApiException(400, SyncErrorCodes.ValidationFailed, $"At most {SyncProtocol.MaxPushBatch} operations per push.");
         lock (_gate)
         {
+            RefuseWhilePaused(device);
             var response = new PushResponse { ServerTimeUtc = Now };
             foreach (var op in request.Operations)
             {
@@ -268,6 +274,7 @@ public sealed class ServerState
                 new() { ["cursor"] = "Start again with an empty cursor." });
         lock (_gate)
         {
+            RefuseWhilePaused(device);
             var rows = _tenants[device.TenantId].Rows.Values.Where(r => r.Seq > after).OrderBy(r => r.Seq).Take(size + 1).ToList();
             var hasMore = rows.Count > size;
             var page = rows.Take(size).ToList();
@@ -300,6 +307,17 @@ public sealed class ServerState
         {
             if (!_devices.TryGetValue(deviceId, out var device)) return false;
             device.RevokedAtUtc ??= Now;
+            return true;
+        }
+    }
+
+    /// <summary>The real server's admin screen: pauses or resumes the desktop module of a business.</summary>
+    public bool SetDesktopPaused(string tenantId, bool paused)
+    {
+        lock (_gate)
+        {
+            if (!_tenants.TryGetValue(tenantId, out var tenant)) return false;
+            tenant.DesktopPaused = paused;
             return true;
         }
     }
@@ -469,6 +487,13 @@ public sealed class ServerState
         };
     }
 
+    /// <summary>403 module_disabled while the device's business has its desktop module paused.</summary>
+    private void RefuseWhilePaused(Device device)
+    {
+        if (_tenants[device.TenantId].DesktopPaused)
+            throw new ApiException(403, SyncErrorCodes.ModuleDisabled, "Desktop tills are turned off for this business.");
+    }
+
     private ApiException PinLocked(User user) => new(401, "pin_locked", "Too many wrong PINs.",
         new() { ["lockedUntilUtc"] = user.PinLockedUntilUtc!.Value.ToString("O") });
 
@@ -493,6 +518,7 @@ public sealed class ServerState
         public List<Invoice> Invoices { get; } = [];
         public int DeviceCount { get; set; }
         public int InvoiceCount { get; set; }
+        public bool DesktopPaused { get; set; }
     }
 
     private sealed class User(string id, string email, string displayName, Dictionary<string, List<string>> permissions,

@@ -199,6 +199,7 @@ public sealed class AuthService : IAuthService
             ServerErrorCodes.AccountLocked => Result<CashierSession>.Fail(AuthErrorCodes.LockedOut, error.Message),
             ServerErrorCodes.NoActiveTenant => Result<CashierSession>.Fail(AuthErrorCodes.WrongTenant, error.Message),
             ServerErrorCodes.NotEnrolled or SyncErrorCodes.DeviceUnknown => Result<CashierSession>.Fail(AuthErrorCodes.DeviceNotEnrolled, error.Message),
+            SyncErrorCodes.ModuleDisabled or SyncErrorCodes.LicenseBlocked => Result<CashierSession>.Fail(EnrollmentErrorCodes.ModuleDisabled, error.Message),
             _ => Result<CashierSession>.Fail(AuthErrorCodes.ServerError, error.Message),
         };
     }

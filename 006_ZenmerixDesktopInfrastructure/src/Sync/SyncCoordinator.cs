@@ -166,14 +166,14 @@ internal sealed partial class SyncCoordinator : ISyncCoordinator, IDesktopBackgr
 
     /// <summary>
     /// Acts on a failed push or pull and gives the message to show: a revoked device is revoked,
-    /// a paused module pauses the device, a transport failure re-probes the server.
+    /// a paused module or a blocked licence pauses the device, a transport failure re-probes the server.
     /// </summary>
     private async Task<string?> FailureAsync(Error? error, CancellationToken ct)
     {
         if (error is null) return null;
         _log.LogWarning("Sync failed: {Code} {Message}", error.Code, error.Message);
         if (error.IsTransient()) await _monitor.ProbeNowAsync(ct);
-        else if (error.Code == SyncErrorCodes.ModuleDisabled) await _device.SetModuleDisabledAsync(true, ct);
+        else if (error.Code is SyncErrorCodes.ModuleDisabled or SyncErrorCodes.LicenseBlocked) await _device.SetModuleDisabledAsync(true, ct);
         else await _revoker.ObserveAsync(error, ct);
         return error.Message;
     }

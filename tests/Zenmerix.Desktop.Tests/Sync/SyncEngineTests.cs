@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Zenmerix.Desktop.Application.Identity;
 using Zenmerix.Desktop.Application.Persistence;
+using Zenmerix.Desktop.Application.Session;
 using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Desktop.Infrastructure.Agent;
 using Zenmerix.Desktop.Modules.Catalog.Application;
@@ -126,6 +128,31 @@ public sealed class SyncEngineTests
         var running = Assert.Single(await db.ReadAsync(d => d.Set<AppSessionRow>().ToListAsync()));
         Assert.Null(running.EndedAtUtc);
         Assert.NotNull(running.ReportedAtUtc);
+    }
+
+    [Fact]
+    public async Task Business_paused_by_the_company_pauses_sync_and_sign_in_until_it_is_resumed()
+    {
+        await using var server = new StandInServer();
+        await using var till = await EnrolledTillAsync(server);
+        var admin = server.CreateClient();
+        var heartbeat = till.Get<HeartbeatService>();
+        var sync = till.Get<ISyncCoordinator>();
+
+        (await admin.PostAsync("admin/tenants/1/desktop/pause", null)).EnsureSuccessStatusCode();
+        Assert.True(await heartbeat.BeatAsync());
+        Assert.Equal(DeviceLifecycleState.ModuleDisabled, till.Get<IDeviceStatus>().State);
+        var sale = await SellAsync(till, Milk);
+        Assert.False(await sync.SyncNowAsync());
+        Assert.Equal(1, sync.Status.PendingOperations);
+        var signIn = await till.Get<IAuthService>().SignInWithPasswordAsync("brian@harbour.test", "Brian#123");
+        Assert.Equal("module_disabled", signIn.Error?.Code);
+
+        (await admin.PostAsync("admin/tenants/1/desktop/resume", null)).EnsureSuccessStatusCode();
+        Assert.True(await heartbeat.BeatAsync());
+        Assert.Equal(DeviceLifecycleState.Active, till.Get<IDeviceStatus>().State);
+        Assert.True(await sync.SyncNowAsync());
+        Assert.Equal(SaleSyncState.Synced, (await till.Get<ISalesHistory>().GetAsync(sale.SaleId)).Summary.SyncState);
     }
 
     /// <summary>A till enrolled with the stand-in server, a cashier signed in and the first pull done.</summary>
