@@ -322,11 +322,6 @@ public sealed class ServerState
         }
     }
 
-    public ItemSyncDto? FindItem(string tenantId, long itemId)
-    {
-        lock (_gate) return _tenants[tenantId].Seed.Items.FirstOrDefault(i => i.Id == itemId);
-    }
-
     /// <summary>Changes an item as the back office would; the next pull brings it.</summary>
     public void UpdateItem(string tenantId, long itemId, Action<ItemSyncDto> change)
     {

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Zenmerix.Desktop.Application.Modules;
 using Zenmerix.Desktop.Infrastructure.Agent;
@@ -33,13 +32,6 @@ public sealed class LocalDbContext : DbContext
         _file = file;
     }
 
-    /// <summary>
-    /// Names the model's parts, so a process holding contexts with different module sets (tests)
-    /// builds one model per set instead of sharing the first.
-    /// </summary>
-    internal string ModelKey =>
-        string.Join("|", _modules.Select(m => m.GetType().FullName).Concat(_contributors.Select(c => c.GetType().FullName)));
-
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         // The connection string is read per context, so the key loaded at start-up is picked up by
@@ -48,7 +40,6 @@ public sealed class LocalDbContext : DbContext
         {
             if (_file.MigrationsAssembly is { } assembly) sqlite.MigrationsAssembly(assembly);
         });
-        optionsBuilder.ReplaceService<IModelCacheKeyFactory, LocalModelCacheKeyFactory>();
     }
 
     /// <summary>
@@ -155,12 +146,4 @@ public sealed class LocalDbContext : DbContext
 
     private sealed class UtcDateTimeConverter() : ValueConverter<DateTime, DateTime>(
         v => v, v => DateTime.SpecifyKind(v, DateTimeKind.Utc));
-
-    private sealed class LocalModelCacheKeyFactory : IModelCacheKeyFactory
-    {
-        public object Create(DbContext context, bool designTime) =>
-            context is LocalDbContext local
-                ? (context.GetType(), local.ModelKey, designTime)
-                : (context.GetType(), designTime);
-    }
 }

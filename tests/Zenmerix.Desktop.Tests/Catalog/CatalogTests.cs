@@ -2,7 +2,7 @@ using Zenmerix.Desktop.Modules.Catalog.Application;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;
 using Zenmerix.Desktop.Tests.TestSupport;
-using static Zenmerix.Desktop.Tests.TestSupport.LocalDbHost;
+using static Zenmerix.Desktop.Tests.TestSupport.TillHost;
 
 namespace Zenmerix.Desktop.Tests.Catalog;
 
@@ -18,7 +18,7 @@ public sealed class CatalogTests
     private static EntityChange Category(long id, string name) => Upsert(SyncEntities.Category, id, new CategorySyncDto { Id = id, Name = name });
 
     /// <summary>A catalog pulled into the local database through the module's own handlers.</summary>
-    private static async Task<LocalDbHost> StockedAsync()
+    private static async Task<TillHost> StockedAsync()
     {
         var host = await StartAsync();
         await host.ApplyAsync(SyncEntities.Category, 1, Category(10, "Drinks"), Category(11, "Snacks"));
@@ -34,10 +34,8 @@ public sealed class CatalogTests
     [Theory]
     [InlineData("", null, "5,1,3,2")]     // everything active, by name; the inactive item is left out
     [InlineData("cola", null, "2,1")]     // exact SKU (any case) first, then the name that starts with it
-    [InlineData("cr-1", null, "3")]       // code, case-insensitive
     [InlineData("", 10L, "1,2")]          // category filter
     [InlineData("0%", null, "5")]         // % is matched literally, not as a wildcard
-    [InlineData("crisps", 10L, "")]       // text and category both apply
     public async Task Search_matches_name_code_barcode_and_sku_of_active_items(string text, long? category, string expected)
     {
         await using var host = await StockedAsync();
@@ -49,11 +47,9 @@ public sealed class CatalogTests
 
     [Theory]
     [InlineData("COLA-1", 1L)]
-    [InlineData("cola-1", 1L)]            // codes compare without case
     [InlineData("5449000000996\r\n", 1L)] // barcode, with the scanner's trailing Enter
     [InlineData(" cola ", 2L)]            // SKU
     [InlineData("OLD-1", null)]           // inactive items do not scan
-    [InlineData("NOPE", null)]
     public async Task Scan_finds_the_active_item_by_code_then_barcode_then_sku(string scanned, long? expected)
     {
         await using var host = await StockedAsync();

@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Core.Abstractions;
 using Zenmerix.Desktop.Infrastructure.Persistence;
 using Zenmerix.Desktop.Tests.TestSupport;
+using Zenmerix.Desktop.WebHost;
 
 namespace Zenmerix.Desktop.Tests.Composition;
 
@@ -52,5 +54,23 @@ public class StartupTests
 
         Assert.False(second.Startup.IsReady);
         Assert.Contains("key", second.Startup.Failure!.Message);
+    }
+
+    [Fact]
+    public async Task The_host_in_smoke_test_mode_writes_ok_and_exits_with_zero_once_started()
+    {
+        var root = Directory.CreateTempSubdirectory("zenmerix-smoke-").FullName;
+        var result = Path.Combine(root, "result.txt");
+        var start = new ProcessStartInfo("dotnet", [typeof(WebHostAppPaths).Assembly.Location,
+            "--urls", "http://127.0.0.1:0", "--Zenmerix:DataDirectory", Path.Combine(root, "data")])
+        {
+            Environment = { ["ZENMERIX_SMOKE_TEST_RESULT"] = result },
+        };
+
+        using var host = Process.Start(start)!;
+        await host.WaitForExitAsync(new CancellationTokenSource(TimeSpan.FromMinutes(1)).Token);
+
+        Assert.Equal((0, "ok"), (host.ExitCode, File.ReadAllText(result)));
+        Directory.Delete(root, recursive: true);
     }
 }

@@ -6,7 +6,7 @@ using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;
 using Zenmerix.Sync.Contracts.Payloads;
 using Zenmerix.Desktop.Tests.TestSupport;
-using static Zenmerix.Desktop.Tests.TestSupport.LocalDbHost;
+using static Zenmerix.Desktop.Tests.TestSupport.TillHost;
 
 namespace Zenmerix.Desktop.Tests.Customers;
 
@@ -14,13 +14,6 @@ public sealed class CustomerTests
 {
     private static EntityChange Customer(long id, string name, string? phone = null, bool walkIn = false) =>
         Upsert(SyncEntities.Customer, id, new CustomerSyncDto { Id = id, Name = name, Phone = phone, IsWalkIn = walkIn });
-
-    private static async Task<LocalDbHost> SignedInAsync(params string[] permissions)
-    {
-        var host = await StartAsync();
-        await host.EnrollAndSignInAsync(permissions);
-        return host;
-    }
 
     [Fact]
     public async Task Customer_handler_applies_deletes_and_prunes_and_search_leaves_out_the_walk_in()
@@ -43,16 +36,17 @@ public sealed class CustomerTests
     [Fact]
     public async Task Creating_a_customer_stores_it_and_queues_one_create_operation()
     {
-        await using var host = await SignedInAsync("CustomerInfo");
+        await using var till = await EnrolledAsync();
+        till.Server!.Offline = true;
 
-        var created = await host.Get<ICreateCustomer>().ExecuteAsync(new NewCustomer(" Esi Boateng ", Phone: "0201234567", Email: "esi@example.com"));
+        var created = await till.Get<ICreateCustomer>().ExecuteAsync(new NewCustomer(" Esi Boateng ", Phone: "0201234567", Email: "esi@example.com"));
 
         Assert.True(created.IsSuccess, created.Error?.Message);
         var customer = created.Value;
         Assert.Equal(("Esi Boateng", CustomerSyncState.Pending, true), (customer.Name, customer.SyncState, customer.IsLocal));
-        var directory = host.Get<ICustomerDirectory>();
+        var directory = till.Get<ICustomerDirectory>();
         Assert.Equal(customer, Assert.Single(await directory.SearchAsync("esi")));
-        var op = Assert.Single(await host.Get<IOutboxReader>().ListAsync(null, 10)).Operation;
+        var op = Assert.Single(await till.Get<IOutboxReader>().ListAsync(null, 10)).Operation;
         Assert.Equal(OperationTypes.CustomerCreateV1, op.Type);
         Assert.Equal(customer.Ref.ClientId, SyncJson.Deserialize<CustomerCreateV1>(op.PayloadJson!).ClientId);
         Assert.Equal(op.OpId, await directory.GetPendingCreateOpIdAsync(customer.Ref.ClientId!.Value));
@@ -65,45 +59,37 @@ public sealed class CustomerTests
     [InlineData("Esi", null, null, "forbidden", null)]  // the cashier lacks CustomerInfo
     public async Task Creating_a_customer_is_refused_and_stores_nothing(string name, string? email, string? phone, string code, string? field)
     {
-        await using var host = await SignedInAsync(code == "forbidden" ? "Item Cart" : "CustomerInfo");
+        await using var till = code == "forbidden" ? await EnrolledAsync("brian@harbour.test", "Brian#123") : await EnrolledAsync();
 
-        var result = await host.Get<ICreateCustomer>().ExecuteAsync(new NewCustomer(name, Phone: phone, Email: email));
+        var result = await till.Get<ICreateCustomer>().ExecuteAsync(new NewCustomer(name, Phone: phone, Email: email));
 
         Assert.Equal(code, result.Error?.Code);
         if (field is not null) Assert.True(result.Error!.Fields!.ContainsKey(field));
-        Assert.Empty(await host.Get<ICustomerDirectory>().ListCreatedOnThisTillAsync());
-        Assert.Empty(await host.Get<IOutboxReader>().ListAsync(null, 10));
+        Assert.Empty(await till.Get<ICustomerDirectory>().ListCreatedOnThisTillAsync());
+        Assert.Empty(await till.Get<IOutboxReader>().ListAsync(null, 10));
     }
 
     [Fact]
-    public async Task Result_handler_records_the_server_id_on_acknowledge_and_the_reason_on_reject()
+    public async Task Result_handler_records_the_reason_on_reject_and_search_leaves_the_customer_out()
     {
-        await using var host = await SignedInAsync("CustomerInfo");
-        var create = host.Get<ICreateCustomer>();
-        var accepted = (await create.ExecuteAsync(new NewCustomer("Esi Boateng"))).Value;
-        var refused = (await create.ExecuteAsync(new NewCustomer("Kojo Antwi"))).Value;
-        var ops = (await host.Get<IOutboxReader>().ListAsync(null, 10)).Select(e => e.Operation).OrderBy(o => o.DeviceSeq).ToList();
-        var handler = host.Services.GetServices<IOutboxResultHandler>().Single(h => h.OperationType == OperationTypes.CustomerCreateV1);
+        await using var till = await EnrolledAsync();
+        till.Server!.Offline = true;
+        var refused = (await till.Get<ICreateCustomer>().ExecuteAsync(new NewCustomer("Kojo Antwi"))).Value;
+        var op = Assert.Single(await till.Get<IOutboxReader>().ListAsync(null, 10)).Operation;
+        var handler = till.Services.GetServices<IOutboxResultHandler>().Single(h => h.OperationType == OperationTypes.CustomerCreateV1);
 
-        await host.Get<ILocalDatabase>().WriteAsync(async scope =>
+        await till.Get<ILocalDatabase>().WriteAsync(async scope =>
         {
-            await handler.OnAcknowledgedAsync(ops[0], new OperationResult
+            await handler.OnRejectedAsync(op, new OperationResult
             {
-                OpId = ops[0].OpId, Status = OperationStatus.Applied, ServerRefs = { ["customerId"] = "501" },
-            }, scope, default);
-            await handler.OnRejectedAsync(ops[1], new OperationResult
-            {
-                OpId = ops[1].OpId, Status = OperationStatus.Rejected, Code = "invalid_payload", Message = "Name already taken",
+                OpId = op.OpId, Status = OperationStatus.Rejected, Code = "invalid_payload", Message = "Name already taken",
             }, scope, default);
             return true;
         });
 
-        var directory = host.Get<ICustomerDirectory>();
-        var synced = await directory.GetAsync(accepted.Ref);
-        Assert.Equal((CustomerRef.Server(501), CustomerSyncState.Synced), (synced?.Ref, synced?.SyncState));
-        Assert.Null(await directory.GetPendingCreateOpIdAsync(accepted.Ref.ClientId!.Value));
+        var directory = till.Get<ICustomerDirectory>();
         var rejected = await directory.GetAsync(refused.Ref);
         Assert.Equal((CustomerSyncState.Rejected, "Name already taken"), (rejected?.SyncState, rejected?.RejectionMessage));
-        Assert.Equal(["Esi Boateng"], (await directory.SearchAsync("")).Select(c => c.Name));
+        Assert.Empty(await directory.SearchAsync("Kojo"));
     }
 }

@@ -25,6 +25,8 @@ internal static class TillScreens
         ui.JSInterop.SetupModule("./_content/Zenmerix.Desktop.UI/shell.js");
         ui.Services.AddSingleton(till.Get<TimeProvider>());
         ui.Services.AddSingleton(till.Get<IEnumerable<IDesktopModule>>());
+        // Pages that ask their IServiceProvider for it reach bUnit's own container, not the fallback.
+        ui.Services.AddSingleton(till.Get<IOutboxReader>());
         ui.Services.AddSingleton(_ => new ShellState(till.Get<AppStartupState>(), till.Get<IDeviceContext>(),
             till.Get<ICurrentSession>(), till.Services));
         ui.Services.AddFallbackServiceProvider(till.Services);

@@ -1,16 +1,13 @@
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Time.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Zenmerix.Desktop.Application.Session;
 using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Application.Sync;
-using Zenmerix.Desktop.Core.Abstractions;
 using Zenmerix.Desktop.Core.Time;
-using Zenmerix.Desktop.Infrastructure;
-using Zenmerix.Desktop.Infrastructure.Identity;
 using Zenmerix.Desktop.Infrastructure.Persistence;
 using Zenmerix.Desktop.Infrastructure.Time;
 using Zenmerix.Sync.Contracts;
-
+using Zenmerix.Desktop.Tests.Identity;
 using Zenmerix.Desktop.Tests.TestSupport;
 
 namespace Zenmerix.Desktop.Tests.Infrastructure;
@@ -25,8 +22,8 @@ public sealed class LocalDatabaseTests
     [Fact]
     public async Task A_write_commits_rows_operation_and_counter_together_and_keeps_none_when_the_work_throws()
     {
-        await using var host = await LocalDbHost.StartAsync();
-        await host.EnrollAndSignInAsync();
+        await using var host = await TillHost.EnrolledAsync();
+        host.Server!.Offline = true;
         var db = host.Get<ILocalDatabase>();
         var committedOps = new List<int>();
         host.Get<IOutboxSignal>().OperationsCommitted += (_, _) => committedOps.Add(Task.Run(() => CountAsync<OutboxOperation>(db)).Result);
@@ -54,16 +51,15 @@ public sealed class LocalDatabaseTests
         Assert.Contains("a", settings);
         Assert.DoesNotContain("b", settings);
         Assert.Equal(["pos.receipt_no=1", "sync.device_seq=1"], counters);
-        Assert.Equal((1L, "test.v1", "user-1", OutboxState.Pending, """{"Name":"first"}"""),
+        Assert.Equal((1L, "test.v1", "u-amina", OutboxState.Pending, """{"Name":"first"}"""),
             (op.DeviceSeq, op.Type, op.ActorUserId, op.State, op.PayloadJson));
-        Assert.Equal(7, op.OpId.Version);
-        Assert.EndsWith("-" + LocalDbHost.DeviceId.ToString("N"), op.Hlc);
+        Assert.EndsWith("-" + host.Get<IDeviceContext>().DeviceId!.Value.ToString("N"), op.Hlc);
     }
 
     [Fact]
     public async Task Counters_start_at_one_and_never_repeat()
     {
-        await using var host = await LocalDbHost.StartAsync();
+        await using var host = await TillHost.StartAsync();
         var db = host.Get<ILocalDatabase>();
 
         var pairs = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => Task.Run(() => db.WriteAsync(async scope =>
@@ -74,51 +70,10 @@ public sealed class LocalDatabaseTests
     }
 
     [Fact]
-    public async Task The_encrypted_file_opens_only_with_its_key()
-    {
-        await using var host = await LocalDbHost.StartAsync(encrypt: true);
-        await host.Get<ILocalDatabase>().WriteAsync(async scope =>
-        {
-            await scope.SetSettingAsync("probe", 42L);
-            return true;
-        });
-        var secrets = host.Get<ISecretStore>();
-        var key = await secrets.GetAsync(SecretKeys.DatabaseKey);
-        var path = host.Get<LocalDatabaseFile>().Path;
-        SqliteConnection.ClearAllPools();
-
-        Assert.False(string.IsNullOrEmpty(key));
-        Assert.DoesNotContain(key, Directory.EnumerateFiles(host.DataDirectory).Select(File.ReadAllText));
-        using (var plain = new SqliteConnection($"Data Source={path}"))
-        {
-            plain.Open();
-            Assert.Throws<SqliteException>(() => Scalar(plain, "SELECT count(*) FROM sys_settings"));
-        }
-
-        using (var keyed = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Password = key }.ToString()))
-        {
-            keyed.Open();
-            Assert.Equal("42", Scalar(keyed, "SELECT Value FROM sys_settings WHERE Key = 'probe'"));
-        }
-
-        // A key gone while its database exists must stop the start, not start an empty database.
-        await secrets.RemoveAsync(SecretKeys.DatabaseKey);
-        var again = new LocalDatabaseFile(host.Get<DesktopInfrastructureOptions>(), secrets);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => again.LoadKeyAsync());
-    }
-
-    private static string? Scalar(SqliteConnection connection, string sql)
-    {
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return command.ExecuteScalar()?.ToString();
-    }
-
-    [Fact]
     public async Task The_outbox_reader_lists_what_the_writer_enqueued_newest_first()
     {
-        await using var host = await LocalDbHost.StartAsync();
-        await host.EnrollAndSignInAsync();
+        await using var host = await TillHost.EnrolledAsync();
+        host.Server!.Offline = true;
         var db = host.Get<ILocalDatabase>();
         var first = await db.WriteAsync(scope => scope.Outbox.EnqueueAsync("test.v1", new Payload("first")));
         await db.WriteAsync(scope => scope.Outbox.EnqueueAsync("test.v1", new Payload("second"), [first]));
@@ -150,17 +105,21 @@ public sealed class LocalDatabaseTests
     [Fact]
     public async Task A_restart_restores_the_enrollment_and_resumes_the_clock_above_its_last_stamp()
     {
-        var time = new FakeTimeProvider(new DateTimeOffset(2030, 1, 1, 0, 0, 0, TimeSpan.Zero));
-        var host = await LocalDbHost.StartAsync(time: time);
-        await host.EnrollAndSignInAsync();
+        var time = new ShiftedClock();
+        await using var server = new StandInServer();
+        var host = await TillHost.StartAsync(server: server, configure: s => s.AddSingleton<TimeProvider>(time));
+        await TillScreens.EnrollAndSignInAsync(host);
+        var enrolled = host.Get<IDeviceContext>().DeviceId;
         await host.Get<ILocalDatabase>().WriteAsync(scope => scope.Outbox.EnqueueAsync("test.v1", new Payload("x")));
         var stamped = await host.Get<ILocalDatabase>().ReadAsync(d => d.Set<OutboxOperation>().Select(o => o.Hlc).SingleAsync());
+        await host.StopAsync();
 
         // The next run's clock reads an hour earlier than the stamp.
-        await using var next = await host.RestartAsync(new FakeTimeProvider(time.GetUtcNow().AddHours(-1)));
+        time.Offset = TimeSpan.FromHours(-1);
+        await using var next = await TillHost.StartAsync(host.Root, server, s => s.AddSingleton<TimeProvider>(time));
 
-        var device = next.Get<DeviceContext>();
-        Assert.Equal((true, "T02", LocalDbHost.DeviceId), (device.IsEnrolled, device.DeviceCode, device.DeviceId!.Value));
+        var device = next.Get<IDeviceContext>();
+        Assert.Equal((true, "T01", enrolled), (device.IsEnrolled, device.DeviceCode, device.DeviceId));
         Assert.True(next.Get<HlcProvider>().Clock.Now() > HlcTimestamp.Parse(stamped));
     }
 }

@@ -1,7 +1,7 @@
 using Zenmerix.Desktop.Application.ReferenceData;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Entities;
-using static Zenmerix.Desktop.Tests.TestSupport.LocalDbHost;
+using static Zenmerix.Desktop.Tests.TestSupport.TillHost;
 
 namespace Zenmerix.Desktop.Tests.Infrastructure;
 

@@ -1,38 +1,38 @@
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Time.Testing;
 using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Desktop.Modules.Catalog.Application;
 using Zenmerix.Desktop.Modules.Pos.Application;
 using Zenmerix.Desktop.Modules.Pos.Domain;
+using Zenmerix.Desktop.Tests.Identity;
 using Zenmerix.Desktop.Tests.TestSupport;
 using Zenmerix.Sync.Contracts;
 using Zenmerix.Sync.Contracts.Payloads;
 
 namespace Zenmerix.Desktop.Tests.Pos;
 
-/// <summary>Selling, holding, sales history and sale results through the POS module's own services.</summary>
+/// <summary>Selling, holding, sales history and sale results through the POS module's services on the joined till.</summary>
 public sealed class PosTests
 {
     private static readonly DateTime Noon = new(2025, 3, 10, 12, 0, 0, DateTimeKind.Utc);
 
-    // 10.00 at 14 % VAT (cost 6.00), and 2.50 without VAT.
+    // 10.00 at 14 % VAT (cost 6.00), and 2.50 without VAT; Tea has the id of the server's Milk 1L.
     private static readonly CatalogItem Tea = Item(1, "Tea", 10m, 6m, 14m);
     private static readonly CatalogItem Bun = Item(2, "Bun", 2.5m, 1m, 0m);
 
     private static CatalogItem Item(long id, string name, decimal price, decimal cost, decimal vat) =>
         new(id, name, $"C{id}", null, null, null, null, price, cost, vat, false, 100, null, true, Noon);
 
-    /// <summary>A till enrolled as T02 with a signed-in cashier, its clock at <see cref="Noon"/>.</summary>
-    private static async Task<LocalDbHost> StartAsync(FakeTimeProvider? time = null, params string[] permissions)
+    /// <summary>A till enrolled as T01 with Amina signed in; the server then goes away, so sales stay on the till.</summary>
+    private static async Task<TillHost> OfflineTillAsync(TimeProvider? time = null)
     {
-        var host = await LocalDbHost.StartAsync(time: time ?? new FakeTimeProvider(Noon));
-        await host.EnrollAndSignInAsync([.. permissions, "Item Cart"]);
-        return host;
+        var till = await TillHost.EnrolledAsync(configure: time is null ? null : s => s.AddSingleton(time));
+        till.Server!.Offline = true;
+        return till;
     }
 
-    private static PosTerminal Terminal(LocalDbHost host) =>
-        host.Services.CreateScope().ServiceProvider.GetRequiredService<PosTerminal>();
+    private static PosTerminal Terminal(TillHost till) =>
+        till.Services.CreateScope().ServiceProvider.GetRequiredService<PosTerminal>();
 
     private static async Task<CheckoutResult> SellAsync(PosTerminal terminal, decimal cash, params CatalogItem[] items)
     {
@@ -45,7 +45,7 @@ public sealed class PosTests
     [Fact]
     public async Task Cash_checkout_stores_the_sale_numbers_the_receipt_and_queues_one_sale()
     {
-        await using var host = await StartAsync();
+        await using var host = await OfflineTillAsync();
         var terminal = Terminal(host);
         var expected = SaleMath.Header([SaleMath.Line(1, 10m, 14m, 0m), SaleMath.Line(2, 2.5m, 0m, 0m)]);
         await terminal.AddAsync(Tea);
@@ -56,11 +56,11 @@ public sealed class PosTests
         var second = await SellAsync(terminal, 10m, Bun);
 
         Assert.True(terminal.Cart.IsEmpty);
-        Assert.Equal(("T02-000001", "T02-000002"), (first.ReceiptNo, second.ReceiptNo));
+        Assert.Equal(("T01-000001", "T01-000002"), (first.ReceiptNo, second.ReceiptNo));
         Assert.Equal((16.40m, 16.40m, 3.60m), (first.GrandTotal, first.PaidTotal, first.ChangeDue));
         var op = Assert.Single(queued).Operation;
         var payload = SyncJson.Deserialize<PosSaleV1>(op.PayloadJson!);
-        Assert.Equal((OperationTypes.PosSaleV1, first.OperationId, "T02-000001"), (op.Type, op.OpId, payload.ReceiptNo));
+        Assert.Equal((OperationTypes.PosSaleV1, first.OperationId, "T01-000001"), (op.Type, op.OpId, payload.ReceiptNo));
         Assert.Equal((expected.SubTotal, expected.VatTotal, expected.GrandTotal, 16.40m, 3.60m),
             (payload.SubTotal, payload.VatTotal, payload.GrandTotal, payload.PaidTotal, payload.ChangeDue));
 
@@ -73,10 +73,10 @@ public sealed class PosTests
 
     [Theory]
     [InlineData(false, "insufficient_payment")] // paying less than is due with cash
-    [InlineData(true, "credit_disabled")]       // the rest on credit while credit sales are off
+    [InlineData(true, "credit_customer_required")] // the rest on credit with no customer to owe it
     public async Task Checkout_short_of_the_total_is_refused_and_stores_nothing(bool onCredit, string code)
     {
-        await using var host = await StartAsync();
+        await using var host = await TillHost.EnrolledAsync();
         var terminal = Terminal(host);
         await terminal.AddAsync(Tea);
 
@@ -94,7 +94,8 @@ public sealed class PosTests
     [InlineData(true, 8.0, null)]
     public async Task Price_override_needs_the_permission_and_stays_at_or_above_cost(bool allowed, double price, string? code)
     {
-        await using var host = await StartAsync(permissions: allowed ? ["POS Price Override"] : []);
+        // The administrator holds "POS Price Override"; Amina does not.
+        await using var host = allowed ? await TillHost.EnrolledAsync("admin@harbour.test", "Admin#123") : await TillHost.EnrolledAsync();
         var terminal = Terminal(host);
         var line = (await terminal.AddAsync(Tea)).Value;
 
@@ -107,7 +108,7 @@ public sealed class PosTests
     [Fact]
     public async Task A_held_cart_resumes_with_its_lines()
     {
-        await using var host = await StartAsync();
+        await using var host = await TillHost.EnrolledAsync();
         var terminal = Terminal(host);
         await terminal.AddAsync(Tea);
         await terminal.AddAsync(Bun, 3);
@@ -115,7 +116,7 @@ public sealed class PosTests
         Assert.True((await terminal.HoldAsync()).IsSuccess);
         Assert.True(terminal.Cart.IsEmpty);
         var held = Assert.Single(await terminal.ListHeldAsync());
-        Assert.Equal((4, 18.90m, "Ana Lopez"), (held.ItemCount, held.GrandTotal, held.CashierName));
+        Assert.Equal((4, 18.90m, "Amina Cashier"), (held.ItemCount, held.GrandTotal, held.CashierName));
 
         Assert.True((await terminal.ResumeAsync(held.Id)).IsSuccess);
         Assert.Equal([("Tea", 1, 10m), ("Bun", 3, 2.5m)], terminal.Cart.Lines.Select(l => (l.Item.Name, l.Quantity, l.UnitPrice)));
@@ -125,11 +126,11 @@ public sealed class PosTests
     [Fact]
     public async Task Sales_history_lists_the_days_sales_with_their_totals()
     {
-        var time = new FakeTimeProvider(Noon);
-        await using var host = await StartAsync(time);
+        var time = new ShiftedClock { Offset = Noon - DateTime.UtcNow };
+        await using var host = await OfflineTillAsync(time);
         var terminal = Terminal(host);
         await SellAsync(terminal, 20m, Tea);
-        time.Advance(TimeSpan.FromDays(1));
+        time.Offset += TimeSpan.FromDays(1);
         var a = await SellAsync(terminal, 20m, Tea, Bun);
         var b = await SellAsync(terminal, 5m, Bun);
         var history = host.Get<ISalesHistory>();
@@ -143,33 +144,16 @@ public sealed class PosTests
         Assert.Equal(new SalesDaySummary(SaleCount: 2, GrandTotal: 16.40m, PendingCount: 2, RejectedCount: 0, WarningCount: 0), summary);
     }
 
-    [Theory]
-    [InlineData(OperationStatus.Applied, "", SaleSyncState.Synced, "INV-41|41|")]
-    [InlineData(OperationStatus.Applied, "price_differs", SaleSyncState.SyncedWithWarnings, "INV-41|41|")]
-    [InlineData(OperationStatus.Rejected, "", SaleSyncState.Rejected, "||unknown_item")]
-    public async Task The_sale_result_handler_records_the_servers_answer(string status, string warning, SaleSyncState state, string refs)
+    [Fact]
+    public async Task A_sale_the_server_books_with_a_warning_reads_synced_with_warnings()
     {
-        await using var host = await StartAsync();
-        var sold = await SellAsync(Terminal(host), 20m, Tea);
-        var op = Assert.Single(await host.Get<IOutboxReader>().ListAsync(null, 10)).Operation;
-        var handler = host.Services.GetServices<IOutboxResultHandler>().Single(h => h.OperationType == op.Type);
-        var rejected = status == OperationStatus.Rejected;
-        var result = new OperationResult
-        {
-            OpId = op.OpId, Status = status, Code = rejected ? "unknown_item" : null, Message = rejected ? "No such item" : null,
-            Warnings = warning == "" ? null : [new OperationWarning { Code = warning, Message = "Price differs from the list" }],
-            ServerRefs = rejected ? [] : new() { ["invoiceId"] = "41", ["invoiceNo"] = "INV-41" },
-        };
+        await using var till = await TillHost.EnrolledAsync();
+        var sold = await SellAsync(Terminal(till), 20m, Tea);
 
-        await host.Get<ILocalDatabase>().WriteAsync(async scope =>
-        {
-            await (rejected ? handler.OnRejectedAsync(op, result, scope, default) : handler.OnAcknowledgedAsync(op, result, scope, default));
-            return true;
-        });
+        Assert.True(await till.Get<ISyncCoordinator>().SyncNowAsync());
 
-        var sale = (await host.Get<ISalesHistory>().GetAsync(sold.SaleId))!;
-        Assert.Equal(state, sale.Summary.SyncState);
-        Assert.Equal(refs, $"{sale.Summary.InvoiceNo}|{sale.InvoiceId}|{sale.RejectionCode}");
-        Assert.Equal(warning, string.Join(",", sale.Warnings.Select(w => w.Code)));
+        var sale = (await till.Get<ISalesHistory>().GetAsync(sold.SaleId))!;
+        Assert.Equal((SaleSyncState.SyncedWithWarnings, "INV-000001"), (sale.Summary.SyncState, sale.Summary.InvoiceNo));
+        Assert.Equal(WarningCodes.PriceDiffersFromList, Assert.Single(sale.Warnings).Code);
     }
 }

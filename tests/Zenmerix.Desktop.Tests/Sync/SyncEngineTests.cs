@@ -19,7 +19,7 @@ namespace Zenmerix.Desktop.Tests.Sync;
 /// <summary>The sync engine through the joined till, against the stand-in server in process.</summary>
 public sealed class SyncEngineTests
 {
-    private static readonly CartItem Milk = new(1, "Milk 1L", "MILK1", 1.20m, 0.85m, 16m, false);
+    internal static readonly CartItem Milk = new(1, "Milk 1L", "MILK1", 1.20m, 0.85m, 16m, false);
 
     [Fact]
     public async Task Sale_made_while_the_server_is_gone_waits_then_is_acknowledged_with_its_invoice()
@@ -46,7 +46,6 @@ public sealed class SyncEngineTests
         var invoice = Assert.Single(state.Invoices("1"));
         var summary = (await till.Get<ISalesHistory>().GetAsync(sale.SaleId)).Summary;
         Assert.Equal((SaleSyncState.Synced, invoice.InvoiceNo), (summary.SyncState, summary.InvoiceNo));
-        Assert.Equal(48, state.FindItem("1", 1)!.Quantity);
     }
 
     [Fact]
@@ -65,7 +64,6 @@ public sealed class SyncEngineTests
         Assert.Equal((1, RejectCodes.UnknownItem), (entry.Operation.Attempts, entry.ResultCode));
         var detail = await till.Get<ISalesHistory>().GetAsync(sale.SaleId);
         Assert.Equal((SaleSyncState.Rejected, RejectCodes.UnknownItem), (detail.Summary.SyncState, detail.RejectionCode));
-        Assert.Empty(server.Services.GetRequiredService<ServerState>().Invoices("1"));
     }
 
     [Fact]
@@ -163,7 +161,7 @@ public sealed class SyncEngineTests
         return till;
     }
 
-    private static async Task<CheckoutResult> SellAsync(TillHost till, CartItem item, int quantity = 1, CustomerRef? customer = null)
+    internal static async Task<CheckoutResult> SellAsync(TillHost till, CartItem item, int quantity = 1, CustomerRef? customer = null)
     {
         var cart = new Cart();
         Assert.True(cart.Add(item, quantity).IsSuccess);

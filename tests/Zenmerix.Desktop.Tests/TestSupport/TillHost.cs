@@ -1,11 +1,14 @@
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
-using Zenmerix.Desktop.Application.Updates;
+using Zenmerix.Desktop.Application.Persistence;
+using Zenmerix.Desktop.Application.Sync;
 using Zenmerix.Desktop.Composition;
 using Zenmerix.Desktop.Core.Abstractions;
+using Zenmerix.Desktop.Tests.Identity;
 using Zenmerix.Desktop.UI.Shell;
 using Zenmerix.Desktop.WebHost;
 using Zenmerix.Server;
+using Zenmerix.Sync.Contracts;
 
 namespace Zenmerix.Desktop.Tests.TestSupport;
 
@@ -17,10 +20,12 @@ public sealed class TillHost : IAsyncDisposable
 {
     private readonly ServiceProvider _services;
     private bool _stopped;
+    private bool _ownsServer;
 
     private TillHost(string root, StandInServer? server, Action<IServiceCollection>? configure)
     {
         Root = root;
+        Server = server;
         var services = new ServiceCollection();
         services.AddLogging();
         configure?.Invoke(services);
@@ -28,7 +33,6 @@ public sealed class TillHost : IAsyncDisposable
         services.AddSingleton<ISecretStore>(new FileSecretStore(Path.Combine(root, "secrets")));
         services.AddSingleton<INetworkStatus, AlwaysOnlineNetworkStatus>();
         services.AddSingleton<IAppInfo, ProcessAppInfo>();
-        services.AddSingleton<IUpdateEngine>(new DisabledUpdateEngine("1.0.0"));
         services.AddZenmerixDesktop(new ZenmerixDesktopOptions
         {
             DataDirectory = DataDirectory,
@@ -41,6 +45,8 @@ public sealed class TillHost : IAsyncDisposable
     }
 
     public string Root { get; }
+
+    public StandInServer? Server { get; }
 
     public string DataDirectory => Path.Combine(Root, "data");
 
@@ -62,6 +68,41 @@ public sealed class TillHost : IAsyncDisposable
         return till;
     }
 
+    /// <summary>
+    /// A till with a stand-in server of its own, enrolled with the first business and with
+    /// <paramref name="email"/> signed in through the till's own services.
+    /// </summary>
+    public static async Task<TillHost> EnrolledAsync(string email = "amina@harbour.test", string password = "Amina#123",
+        Action<IServiceCollection>? configure = null)
+    {
+        var till = await StartAsync(server: new StandInServer(), configure: configure);
+        till._ownsServer = true;
+        await TillScreens.EnrollAndSignInAsync(till, email, password);
+        return till;
+    }
+
+    /// <summary>Applies one pull page to the handler for <paramref name="entity"/>, as the pull engine does.</summary>
+    public Task ApplyAsync(string entity, long generation, params EntityChange[] changes) =>
+        Get<ILocalDatabase>().WriteAsync(async scope =>
+        {
+            await _services.GetServices<ISyncEntityHandler>().Single(h => h.Entity == entity)
+                .ApplyAsync(changes, generation, scope, default);
+            return true;
+        });
+
+    /// <summary>Prunes every handler after a complete snapshot of <paramref name="generation"/>.</summary>
+    public Task PruneAsync(long generation) =>
+        Get<ILocalDatabase>().WriteAsync(async scope =>
+        {
+            foreach (var handler in _services.GetServices<ISyncEntityHandler>()) await handler.PruneAsync(generation, scope, default);
+            return true;
+        });
+
+    public static EntityChange Upsert(string entity, object id, object dto) =>
+        new() { Entity = entity, Id = id.ToString()!, Op = ChangeOps.Upsert, DataJson = SyncJson.Serialize(dto) };
+
+    public static EntityChange Delete(string entity, long id) => new() { Entity = entity, Id = id.ToString(), Op = ChangeOps.Delete };
+
     /// <summary>Stops the till and releases it, keeping its folder for a second start.</summary>
     public async Task StopAsync()
     {
@@ -75,6 +116,7 @@ public sealed class TillHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await StopAsync();
+        if (_ownsServer) await Server!.DisposeAsync();
         try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
     }
 }

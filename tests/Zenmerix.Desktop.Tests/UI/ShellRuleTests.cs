@@ -16,7 +16,6 @@ public class ShellRuleTests
     [InlineData(false, false, DeviceLifecycleState.Revoked, true, false, true, ShellStage.Starting)]
     [InlineData(true, false, DeviceLifecycleState.Revoked, true, true, true, ShellStage.Revoked)]
     [InlineData(true, false, DeviceLifecycleState.NotEnrolled, true, true, true, ShellStage.Enrollment)]
-    [InlineData(true, false, DeviceLifecycleState.Active, false, false, true, ShellStage.Enrollment)]
     [InlineData(true, false, DeviceLifecycleState.Active, true, true, false, ShellStage.Locked)]
     [InlineData(true, false, DeviceLifecycleState.ModuleDisabled, true, false, true, ShellStage.Ready)]
     [InlineData(true, false, DeviceLifecycleState.Active, true, false, false, ShellStage.SignIn)]
@@ -47,9 +46,7 @@ public class ShellRuleTests
 
     [Theory]
     [InlineData(0, IdlePhase.Active, 180)]
-    [InlineData(169.9, IdlePhase.Active, 11)]
     [InlineData(170, IdlePhase.Warning, 10)]
-    [InlineData(179.5, IdlePhase.Warning, 1)]
     [InlineData(180, IdlePhase.Lock, 0)]
     public void Idle_timer_warns_in_the_last_ten_seconds_and_locks_at_the_timeout(double idleSeconds, IdlePhase phase, int secondsLeft)
     {

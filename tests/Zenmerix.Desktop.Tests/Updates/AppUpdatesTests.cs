@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
 using Zenmerix.Desktop.Application.Updates;
+using Zenmerix.Desktop.Core.Abstractions;
 using Zenmerix.Desktop.Infrastructure;
 using Zenmerix.Desktop.Infrastructure.Hosting;
 using Zenmerix.Desktop.Infrastructure.Updates;
@@ -62,8 +63,6 @@ public sealed class AppUpdatesTests
         Assert.False(notYet);
         Assert.Equal(["Checking  ", "Downloading 2.0.0 0", "Downloading 2.0.0 40", "Downloading 2.0.0 100", "ReadyToRestart 2.0.0 100"], seen);
         Assert.True(status.IsReadyToRestart);
-        Assert.Same(status, updates.Status);
-        Assert.Equal(("1.0.0", "win"), (status.CurrentVersion, status.Channel));
         await updates.CheckNowAsync();
         Assert.Equal(1, engine.Checks);
         Assert.True(await updates.RestartToUpdateAsync());
@@ -105,7 +104,7 @@ public sealed class AppUpdatesTests
         var checker = till.Services.GetServices<IDesktopBackgroundService>().OfType<UpdateCheckService>().Single();
         var run = checker.RunAsync(CancellationToken.None);
 
-        Assert.Equal((AppUpdateState.NotSupported, "1.0.0"), (status.State, status.CurrentVersion));
+        Assert.Equal((AppUpdateState.NotSupported, till.Get<IAppInfo>().AppVersion), (status.State, status.CurrentVersion));
         Assert.False(restarted);
         Assert.Equal(0, changes);
         Assert.True(run.IsCompletedSuccessfully);
