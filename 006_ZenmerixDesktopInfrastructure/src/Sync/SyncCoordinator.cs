@@ -166,7 +166,8 @@ internal sealed partial class SyncCoordinator : ISyncCoordinator, IDesktopBackgr
 
     /// <summary>
     /// Acts on a failed push or pull and gives the message to show: a revoked device is revoked,
-    /// a paused module or a blocked licence pauses the device, a transport failure re-probes the server.
+    /// a paused module or a blocked licence pauses the device, a transport failure re-probes the
+    /// server.
     /// </summary>
     private async Task<string?> FailureAsync(Error? error, CancellationToken ct)
     {
