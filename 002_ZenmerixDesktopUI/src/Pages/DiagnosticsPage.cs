@@ -151,9 +151,10 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         // Shown only when the shell reports an export path.
         if (Shell.DeviceStatus?.UnsyncedExportPath is { } exportPath)
             AddField(builder, 9, "Unsynced export", exportPath, "diag-mono");
-        // OpenCard left the section and its dl open. They close here, inner first.
+        // OpenCard left its region, the section and its dl open. They close here, inner first.
         builder.CloseElement(); // dl
         builder.CloseElement(); // section
+        builder.CloseRegion(); // OpenCard's region
         builder.CloseRegion();
     }
 
@@ -173,6 +174,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         AddField(builder, 8, "Last error", string.IsNullOrWhiteSpace(_status.LastError) ? "—" : _status.LastError);
         builder.CloseElement(); // dl
         builder.CloseElement(); // section
+        builder.CloseRegion(); // OpenCard's region
         builder.CloseRegion();
     }
 
@@ -218,6 +220,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         }
 
         builder.CloseElement(); // section
+        builder.CloseRegion(); // OpenCard's region
         builder.CloseRegion();
     }
 
@@ -329,6 +332,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         }
 
         builder.CloseElement(); // section
+        builder.CloseRegion(); // OpenSection's region
         builder.CloseRegion();
     }
 
@@ -385,6 +389,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         }
 
         builder.CloseElement(); // section
+        builder.CloseRegion(); // OpenSection's region
         builder.CloseRegion();
     }
 
@@ -416,6 +421,7 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         builder.CloseElement(); // tbody
         builder.CloseElement(); // table
         builder.CloseElement(); // section
+        builder.CloseRegion(); // OpenSection's region
         builder.CloseRegion();
     }
 
@@ -428,7 +434,10 @@ public class DiagnosticsPage : ComponentBase, IDisposable
     private static string TableHead(params string[] columns) =>
         $"<thead {Scope}><tr {Scope}>" + string.Concat(columns.Select(c => $"<th scope=\"col\" {Scope}>{c}</th>")) + "</tr></thead>";
 
-    /// <summary>Opens a card section and its definition list; the caller closes both.</summary>
+    /// <summary>
+    /// Opens a region, a card section and its definition list; the caller closes all three, the
+    /// region last.
+    /// </summary>
     private static void OpenCard(RenderTreeBuilder builder, int sequence, string id, string title)
     {
         builder.OpenRegion(sequence);
@@ -440,10 +449,12 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         builder.OpenElement(5, "dl");
         builder.AddAttribute(6, "class", "diag-dl");
         builder.AddAttribute(7, Scope);
-        builder.CloseRegion();
     }
 
-    /// <summary>Opens a full-width section with its heading; the caller closes it.</summary>
+    /// <summary>
+    /// Opens a region and a full-width section with its heading; the caller closes both, the region
+    /// last.
+    /// </summary>
     private static void OpenSection(RenderTreeBuilder builder, int sequence, string id, string title)
     {
         builder.OpenRegion(sequence);
@@ -452,7 +463,6 @@ public class DiagnosticsPage : ComponentBase, IDisposable
         builder.AddAttribute(2, "aria-labelledby", id);
         builder.AddAttribute(3, Scope);
         builder.AddMarkupContent(4, Heading(id, title));
-        builder.CloseRegion();
     }
 
     private static void AddField(RenderTreeBuilder builder, int sequence, string term, object? value, string? cssClass = null, string? testId = null)

@@ -29,14 +29,14 @@ public sealed class ShellScreenTests
 
         var page = ui.Render<DiagnosticsPage>();
 
-        string Field(string term) => page.FindAll("dt").First(d => d.TextContent == term).NextElementSibling!.TextContent;
+        string Field(string term) => page.FindAll("section.diag-card dl dt").First(d => d.TextContent == term).NextElementSibling!.TextContent;
         page.WaitForAssertion(() => Assert.Equal(("T01", "1", "1"), (Field("Device code"), Field("Waiting to send"), Field("Rejected"))));
-        Assert.Contains("unknown_item", page.Find("table[aria-label='Rejected operations']").TextContent);
-        var recent = page.FindAll("table[aria-label='Recent operations'] tbody tr").Select(r => r.TextContent).ToList();
+        Assert.Contains("unknown_item", page.Find("section.diag-section table[aria-label='Rejected operations']").TextContent);
+        var recent = page.FindAll("section.diag-section table[aria-label='Recent operations'] tbody tr").Select(r => r.TextContent).ToList();
         Assert.Equal(2, recent.Count);
         Assert.Contains("Sale", recent[0]);
         Assert.Contains("Pending", recent[0]);
-        Assert.Equal("Automatic updates are off in this build", page.Find("[data-testid=diag-update-status]").TextContent);
+        Assert.Equal("Automatic updates are off in this build", page.Find("section.diag-card dl [data-testid=diag-update-status]").TextContent);
     }
 
     [Fact]
