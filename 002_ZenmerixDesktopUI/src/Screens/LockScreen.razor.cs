@@ -541,16 +541,16 @@ public class LockScreen : ComponentBase, IDisposable
 
     private void OnStatus(object? sender, SyncStatus status)
     {
-        // Only a change of connectivity matters for this screen; other status updates are ignored
-        // without a redraw.
-        if (status.Connectivity == _connectivity)
-        {
-            return;
-        }
-
         // Status events arrive on the engine's thread; everything here is component state.
         _ = InvokeAsync(() =>
         {
+            // Only a change of connectivity matters for this screen; other status updates are
+            // ignored without a redraw. Compared on the renderer, so a quick flip back is not lost.
+            if (status.Connectivity == _connectivity)
+            {
+                return;
+            }
+
             _connectivity = status.Connectivity;
             StateHasChanged();
         });

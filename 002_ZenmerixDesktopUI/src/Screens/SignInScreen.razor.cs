@@ -73,9 +73,14 @@ public partial class SignInScreen : IDisposable
     // thread, so the update is dispatched onto it.
     private void OnStatus(object? sender, SyncStatus status)
     {
-        // Skips the re-render for status changes that leave connectivity as it was.
-        if (status.Connectivity == _connectivity) return;
-        InvokeAsync(() => { _connectivity = status.Connectivity; StateHasChanged(); });
+        InvokeAsync(() =>
+        {
+            // Skips the re-render for status changes that leave connectivity as it was. Compared
+            // on the renderer, so a flip and its flip back are both seen in order.
+            if (status.Connectivity == _connectivity) return;
+            _connectivity = status.Connectivity;
+            StateHasChanged();
+        });
     }
 
     /// <summary>
