@@ -34,6 +34,8 @@ public class ItemsPage : ComponentBase, IDisposable
     private string? _currency;
 
     private CancellationTokenSource? _pending;
+    /// <summary>Loads started so far; only the latest one's results are shown.</summary>
+    private int _loads;
     /// <summary>
     /// Pull time already reflected in the list. It is compared on each status change to detect a
     /// new pull.
@@ -246,7 +248,8 @@ public class ItemsPage : ComponentBase, IDisposable
         _currency = currencies.FirstOrDefault(c => c.Id == settings?.DefaultCurrencyId)?.Code
                     ?? currencies.FirstOrDefault(c => c.IsDefault)?.Code;
 
-        // Not tied to _pending, so an early keystroke doesn't cancel the first load.
+        // Not tied to _pending, so an early keystroke doesn't cancel the first load; a later
+        // load's results still win.
         await LoadAsync(CancellationToken.None);
     }
 
@@ -284,10 +287,12 @@ public class ItemsPage : ComponentBase, IDisposable
 
     private async Task LoadAsync(CancellationToken ct)
     {
-        _items = await Catalog.SearchAsync(new CatalogSearch(_text, _categoryId, MaxResults), ct);
+        var load = ++_loads;
+        var items = await Catalog.SearchAsync(new CatalogSearch(_text, _categoryId, MaxResults), ct);
         // A superseded load ends with OperationCanceledException, which DebouncedLoadAsync
-        // swallows.
+        // swallows. An uncancelled load that a later one overtook drops its results.
         ct.ThrowIfCancellationRequested();
+        if (load == _loads) _items = items;
     }
 
     private void OnSyncStatusChanged(object? sender, SyncStatus status)
