@@ -286,8 +286,11 @@ public sealed class PosTerminal : IDisposable
 			item.VatPercent,
 			item.IsService);
 
-	/// <summary>The acting user changed: the screen now shows their draft; the others stay untouched.</summary>
-	private void OnSessionChanged(object? sender, EventArgs e) => Notify();
+	/// <summary>
+	/// The acting user changed: the screen now shows their draft, with its own stock figures; the
+	/// others stay untouched.
+	/// </summary>
+	private void OnSessionChanged(object? sender, EventArgs e) => _ = RefreshAvailabilityAsync();
 
 	private void Notify() => Changed?.Invoke();
 

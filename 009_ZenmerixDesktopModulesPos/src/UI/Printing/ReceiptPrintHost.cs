@@ -61,18 +61,22 @@ public class ReceiptPrintHost : ComponentBase, IAsyncDisposable
     /// </summary>
     internal async Task<Result> PrintAsync(Receipt receipt, ReceiptFormat format, CancellationToken ct)
     {
-        _receipt = receipt;
-        _format = format;
         // Continuations run asynchronously, so completing the handshake inside OnAfterRender does
         // not resume printing on the renderer's own call stack.
-        _rendered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        // The state change goes through InvokeAsync because PrintAsync may be called off the
-        // renderer's dispatcher.
-        await InvokeAsync(StateHasChanged);
+        var rendered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        // The fields and the state change go through InvokeAsync because PrintAsync may be called
+        // off the renderer's dispatcher, where a render may be reading them.
+        await InvokeAsync(() =>
+        {
+            _receipt = receipt;
+            _format = format;
+            _rendered = rendered;
+            StateHasChanged();
+        });
 
         // Bounded by a timeout and the caller's token, so a render that never
         // completes cannot hold the till.
-        await _rendered.Task.WaitAsync(TimeSpan.FromSeconds(5), ct);
+        await rendered.Task.WaitAsync(TimeSpan.FromSeconds(5), ct);
 
         try
         {
