@@ -1,4 +1,4 @@
-// Stand-ins for the four platform services the MAUI host provides (001 Services/Maui*.cs), for
+// Stand-ins for the four platform services the MAUI host provides (its Services/Maui*.cs), for
 // running the till on a machine without MAUI. Not part of the product.
 using System.Reflection;
 using System.Text.Json;

@@ -1,4 +1,4 @@
-// Stand-in for the MAUI host (001) and its BlazorWebView, for machines without MAUI: an ASP.NET
+// Stand-in for the MAUI host and its BlazorWebView, for machines without MAUI: an ASP.NET
 // Core Blazor Server app that registers the platform stand-ins, composes the till exactly as
 // MauiProgram does, renders Routes and runs DesktopLifecycle. Not part of the product.
 using Zenmerix.Desktop.Composition;

@@ -1,7 +1,8 @@
 // Stand-in for the company server (not the real server). The till cannot be enrolled, signed in or
 // synced without the company server, which cannot be had here, so this small ASP.NET Core app does
-// that server's part for the till: the routes of 006's ApiRoutes, the bodies of 007, state in
-// memory loaded at start from seed.json next to it. It listens on http://127.0.0.1:{Port}
+// that server's part for the till: the routes of Infrastructure's ApiRoutes, the bodies of
+// Sync.Contracts, state in memory loaded at start from seed.json next to it. It listens on
+// http://127.0.0.1:{Port}
 // (setting "Port", default 5180; "SeedFile" names another seed file):
 //   dotnet run --project stubs/Zenmerix.Server -- --Port 5180
 using Microsoft.Extensions.DependencyInjection.Extensions;

@@ -10,7 +10,7 @@ namespace Zenmerix.Desktop.Infrastructure.Persistence;
 /// <summary>
 /// The local database. Its model is the Infrastructure tables, then every registered module's
 /// <see cref="IDesktopModule.ConfigureModel"/>, then every <see cref="ILocalModelContributor"/>,
-/// and must match the schema of 010's InitialLocal migration. Created through
+/// and must match the schema of Composition's InitialLocal migration. Created through
 /// <c>IDbContextFactory&lt;LocalDbContext&gt;</c>; business code reaches it only through
 /// <c>ILocalDatabase</c>.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Infrastructure.Persistence;
 
 // Infrastructure-owned local rows (sync_outbox, sys_counters, sys_settings). Pure data carriers;
-// the mapping lives in LocalDbContext and must match 010's InitialLocal column for column.
+// the mapping lives in LocalDbContext and must match Composition's InitialLocal column for column.
 
 /// <summary>
 /// One recorded operation waiting for, or done with, its push. Written only through the outbox
@@ -38,7 +38,7 @@ internal sealed class OutboxOperation
         new(OpId, DeviceSeq, Type, OccurredAtUtc, ActorUserId, PayloadJson, State, Attempts, LastError);
 }
 
-/// <summary>A named local sequence (011 <c>Counters</c>); Value is the last number issued.</summary>
+/// <summary>A named local sequence (<c>Counters</c>); Value is the last number issued.</summary>
 internal sealed class LocalCounter
 {
     public string Name { get; set; } = string.Empty;

@@ -1,6 +1,6 @@
 namespace Zenmerix.Desktop.Infrastructure;
 
-/// <summary>What the host tells Infrastructure (set by 010 from <c>ZenmerixDesktopOptions</c>).</summary>
+/// <summary>What the host tells Infrastructure (set from <c>ZenmerixDesktopOptions</c>).</summary>
 public sealed class DesktopInfrastructureOptions
 {
     /// <summary>The configured server, used until the device is enrolled against one.</summary>
