@@ -7,8 +7,8 @@ namespace Zenmerix.Desktop.Maui.WinUI;
 
 public static class Program
 {
-	[global::System.Runtime.InteropServices.DllImportAttribute("Microsoft.ui.xaml.dll")]
-	[global::System.Runtime.InteropServices.DefaultDllImportSearchPathsAttribute(global::System.Runtime.InteropServices.DllImportSearchPath.SafeDirectories)]
+	[DllImport("Microsoft.ui.xaml.dll")]
+	[DefaultDllImportSearchPaths(DllImportSearchPath.SafeDirectories)]
 	private static extern void XamlCheckProcessRequirements();
 
 	[STAThread]
@@ -22,7 +22,7 @@ public static class Program
 
 		// COM wrappers must be initialised before Application.Start creates WinRT objects.
 		WinRT.ComWrappersSupport.InitializeComWrappers();
-		Microsoft.UI.Xaml.Application.Start((p) =>
+		Microsoft.UI.Xaml.Application.Start(_ =>
 		{
 			// Gives async continuations a way back onto the UI thread's dispatcher queue.
 			var context = new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread());
