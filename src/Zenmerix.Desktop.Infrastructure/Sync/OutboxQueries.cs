@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Zenmerix.Desktop.Application.Persistence;
 using Zenmerix.Desktop.Infrastructure.Persistence;
 
 namespace Zenmerix.Desktop.Infrastructure.Sync;
@@ -27,7 +28,7 @@ internal static class OutboxQueries
         // A missing "sync.device_seq" row reads as 0; the nullable cast lets the missing row
         // become null first.
         var counter = await db.Set<LocalCounter>()
-            .Where(c => c.Name == "sync.device_seq")
+            .Where(c => c.Name == Counters.DeviceSeq)
             .Select(c => (long?)c.Value)
             .FirstOrDefaultAsync(ct) ?? 0L;
         return new OutboxStats(pending, rejected, oldest, counter);
