@@ -15,7 +15,7 @@ public class EmptyState : ComponentBase
         // A null Class leaves a harmless trailing space in the class attribute.
         builder.AddAttribute(1, "class", "nx-empty " + Class);
         builder.AddAttribute(2, "b-a0xxz3uhqx");
-        builder.OpenComponent<global::Zenmerix.Desktop.UI.Kit.Components.Icon>(3);
+        builder.OpenComponent<Icon>(3);
         // Unlabelled, so the icon stays decorative and the title carries the meaning.
         builder.AddComponentParameter(4, "Name", IconName);
         builder.AddComponentParameter(5, "Size", 28);

@@ -27,7 +27,7 @@ public class Icon : ComponentBase
         // Keeps the svg out of the keyboard tab order.
         builder.AddAttribute(13, "focusable", "false");
         // The markup from IconPaths.Get is inserted unescaped inside the svg.
-        builder.AddMarkupContent(14, global::Zenmerix.Desktop.UI.Kit.Components.IconPaths.Get(Name));
+        builder.AddMarkupContent(14, IconPaths.Get(Name));
         builder.CloseElement();
     }
     [Parameter]

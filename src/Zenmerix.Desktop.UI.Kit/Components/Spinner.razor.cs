@@ -10,7 +10,7 @@ public class Spinner : ComponentBase
     {
         // The spin class on the loader icon is what animates it; a null Label hides it from screen
         // readers.
-        builder.OpenComponent<global::Zenmerix.Desktop.UI.Kit.Components.Icon>(0);
+        builder.OpenComponent<Icon>(0);
         builder.AddComponentParameter(1, "Name", "loader");
         builder.AddComponentParameter(2, "Size", Size);
         builder.AddComponentParameter(3, "Class", "spin");
