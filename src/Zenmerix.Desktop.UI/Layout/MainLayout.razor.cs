@@ -50,19 +50,19 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
                 return;
             case ShellStage.StartupFailed:
                 __builder.OpenComponent<StartupScreen>(1);
-                __builder.AddComponentParameter(2, "Failure", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Exception>(Shell.StartupFailure));
+                __builder.AddComponentParameter(2, "Failure", Shell.StartupFailure);
                 __builder.CloseComponent();
                 return;
             case ShellStage.Revoked:
                 __builder.OpenComponent<RevokedScreen>(3);
                 // Reset hands control to Shell.Refresh. Whatever stage it settles on picks the
                 // next screen.
-                __builder.AddComponentParameter(4, "OnReset", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, Shell.Refresh)));
+                __builder.AddComponentParameter(4, "OnReset", EventCallback.Factory.Create(this, Shell.Refresh));
                 __builder.CloseComponent();
                 return;
             case ShellStage.Enrollment:
                 __builder.OpenComponent<EnrollmentWizard>(5);
-                __builder.AddComponentParameter(6, "OnEnrolled", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.EventCallback>(Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, Shell.CompleteEnrollment)));
+                __builder.AddComponentParameter(6, "OnEnrolled", EventCallback.Factory.Create(this, Shell.CompleteEnrollment));
                 __builder.CloseComponent();
                 return;
             case ShellStage.SignIn:
@@ -117,10 +117,10 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
                 __builder.AddComponentParameter(32, "href", item.Entry.Href.TrimStart('/'));
                 // Prefix matching keeps the link highlighted on sub-routes of the screen.
                 __builder.AddComponentParameter(33, "Match", NavLinkMatch.Prefix);
-                __builder.AddComponentParameter(34, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+                __builder.AddComponentParameter(34, "ChildContent", (RenderFragment)((__builder2) => {
             __builder2.OpenComponent<Zenmerix.Desktop.UI.Kit.Components.Icon>(35);
-            __builder2.AddComponentParameter(36, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(item.Entry.Icon));
-            __builder2.AddComponentParameter(37, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(18));
+            __builder2.AddComponentParameter(36, "Name", item.Entry.Icon);
+            __builder2.AddComponentParameter(37, "Size", 18);
             __builder2.CloseComponent();
             __builder2.AddContent(38, " ");
             __builder2.OpenElement(39, "span");
@@ -139,8 +139,8 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
                 __builder.AddAttribute(43, "aria-disabled", "true");
                 __builder.AddAttribute(44, "title", item.DisabledReason);
                 __builder.OpenComponent<Zenmerix.Desktop.UI.Kit.Components.Icon>(45);
-                __builder.AddComponentParameter(46, "Name", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(item.Entry.Icon));
-                __builder.AddComponentParameter(47, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(18));
+                __builder.AddComponentParameter(46, "Name", item.Entry.Icon);
+                __builder.AddComponentParameter(47, "Size", 18);
                 __builder.CloseComponent();
                 __builder.AddContent(48, " ");
                 __builder.OpenElement(49, "span");
@@ -222,7 +222,7 @@ public class MainLayout : LayoutComponentBase, IAsyncDisposable
             // The till is kiosk-focussed: block the reload keys.
             await _module.InvokeVoidAsync("blockReloadKeys");
         }
-        catch (Microsoft.JSInterop.JSException)
+        catch (JSException)
         {
             // The UI test host has no JS runtime. The shell still renders; the
             // reload block is a kiosk nicety, not a correctness requirement.

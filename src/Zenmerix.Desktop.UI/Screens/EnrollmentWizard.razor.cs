@@ -51,11 +51,11 @@ public partial class EnrollmentWizard
 		if (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) return null;
 		if (string.IsNullOrEmpty(uri.Host)) return null;
 		// GetLeftPart drops any query and fragment; a server address carries neither.
-		var text2 = uri.GetLeftPart(UriPartial.Path);
+		var address = uri.GetLeftPart(UriPartial.Path);
 		// The trailing slash makes relative paths resolve beneath the server path rather than
 		// replacing its last segment.
-		if (!text2.EndsWith('/')) text2 += "/";
-		return new Uri(text2);
+		if (!address.EndsWith('/')) address += "/";
+		return new Uri(address);
 	}
 
 	private void NextFromServer()

@@ -487,10 +487,10 @@ public class LockScreen : ComponentBase, IDisposable
                 {
                     // The service, not the client clock, owns the number.
                     var refreshed = await Auth.GetLockScreenCashiersAsync();
-                    var u = refreshed.FirstOrDefault(c => c.UserId == _selected.UserId);
+                    var cashier = refreshed.FirstOrDefault(c => c.UserId == _selected.UserId);
                     // If the refreshed list has no deadline for this user, fall back to 15 minutes
                     // from now so the pad still locks.
-                    _lockedUntil = u?.PinLockedUntilUtc ?? UtcNow.AddMinutes(15);
+                    _lockedUntil = cashier?.PinLockedUntilUtc ?? UtcNow.AddMinutes(15);
                     _error = null;
                     _announcement = IsHardLocked
                         ? "This PIN is locked."
