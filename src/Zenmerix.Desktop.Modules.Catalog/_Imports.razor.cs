@@ -9,13 +9,13 @@ using global::System.Net.Http;
 using global::System.Net.Http.Json;
 using global::Zenmerix.Desktop.UI.Kit;
 using global::Zenmerix.Desktop.UI.Kit.Components;
-public class _Imports : global::Microsoft.AspNetCore.Components.ComponentBase
+public class _Imports : ComponentBase
 {
     #pragma warning disable 1998
     /// <summary>
     /// Emits no markup, so rendering this component adds nothing to a page.
     /// </summary>
-    protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
     }
     #pragma warning restore 1998

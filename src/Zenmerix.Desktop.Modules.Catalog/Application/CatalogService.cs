@@ -90,7 +90,7 @@ internal sealed class CatalogService(ILocalDatabase db) : ICatalog
             // No Active filter here, so deactivated items still resolve.
             var rows = await db.Set<ItemReplica>().Where(i => wanted.Contains(i.Id)).ToListAsync(ct);
             var categories = await CategoryNamesAsync(db, rows, ct);
-            return (IReadOnlyDictionary<long, CatalogItem>)rows.ToDictionary(r => r.Id, r => ToModel(r, categories));
+            return rows.ToDictionary(r => r.Id, r => ToModel(r, categories));
         }, ct);
     }
 

@@ -151,7 +151,7 @@ public class ItemsPage : ComponentBase, IDisposable
 
             builder.OpenElement(68, "tbody");
             builder.AddAttribute(69, Scope);
-            foreach (var s in _items)
+            foreach (var item in _items)
             {
                 builder.OpenElement(70, "tr");
                 builder.AddAttribute(71, Scope);
@@ -159,24 +159,24 @@ public class ItemsPage : ComponentBase, IDisposable
                 builder.OpenElement(72, "td");
                 builder.AddAttribute(73, "class", "heading");
                 builder.AddAttribute(74, Scope);
-                builder.AddContent(75, s.Name);
+                builder.AddContent(75, item.Name);
                 builder.CloseElement();
 
                 builder.OpenElement(77, "td");
                 builder.AddAttribute(78, Scope);
                 // The first identifier present is shown. An item with none shows a dash.
-                builder.AddContent(79, s.Code ?? s.Barcode ?? s.Sku ?? "—");
+                builder.AddContent(79, item.Code ?? item.Barcode ?? item.Sku ?? "—");
                 builder.CloseElement();
 
                 builder.OpenElement(81, "td");
                 builder.AddAttribute(82, Scope);
-                builder.AddContent(83, s.CategoryName ?? "—");
+                builder.AddContent(83, item.CategoryName ?? "—");
                 builder.CloseElement();
 
                 builder.OpenElement(85, "td");
                 builder.AddAttribute(86, "class", "num");
                 builder.AddAttribute(87, Scope);
-                builder.AddContent(88, MoneyFormat.Amount(s.UnitPrice));
+                builder.AddContent(88, MoneyFormat.Amount(item.UnitPrice));
                 builder.CloseElement();
 
                 builder.OpenElement(90, "td");
@@ -184,13 +184,13 @@ public class ItemsPage : ComponentBase, IDisposable
                 builder.AddAttribute(92, Scope);
                 // Invariant culture keeps "." as the separator on any locale. For example, 20
                 // shows as "20" and 8.5 as "8.5".
-                builder.AddContent(93, s.VatPercent.ToString("0.##", CultureInfo.InvariantCulture));
+                builder.AddContent(93, item.VatPercent.ToString("0.##", CultureInfo.InvariantCulture));
                 builder.CloseElement();
 
                 builder.OpenElement(95, "td");
                 builder.AddAttribute(96, "class", "num");
                 builder.AddAttribute(97, Scope);
-                if (s.IsService)
+                if (item.IsService)
                 {
                     builder.OpenComponent<StatusChip>(98);
                     builder.AddComponentParameter(99, "Tone", ChipTone.Info);
@@ -202,9 +202,9 @@ public class ItemsPage : ComponentBase, IDisposable
                     builder.OpenElement(102, "span");
                     // Zero and negative stock are both flagged. A null class leaves the attribute
                     // off.
-                    builder.AddAttribute(103, "class", s.ServerQuantity <= 0 ? "items-out" : null);
+                    builder.AddAttribute(103, "class", item.ServerQuantity <= 0 ? "items-out" : null);
                     builder.AddAttribute(104, Scope);
-                    builder.AddContent(105, s.ServerQuantity);
+                    builder.AddContent(105, item.ServerQuantity);
                     builder.CloseElement();
                 }
                 builder.CloseElement();
