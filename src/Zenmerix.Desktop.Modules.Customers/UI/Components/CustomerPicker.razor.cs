@@ -41,11 +41,11 @@ public partial class CustomerPicker
     /// A per-instance id, so two pickers on one page never share listbox or option ids for
     /// aria-controls and aria-activedescendant.
     /// </summary>
-    private readonly string _listId = $"cpk-{System.Guid.NewGuid().ToString("N")[..8]}";
+    private readonly string _listId = $"cpk-{Guid.NewGuid().ToString("N")[..8]}";
     private ElementReference _input;
 
     private string _text = string.Empty;
-    private IReadOnlyList<CustomerSummary> _results = System.Array.Empty<CustomerSummary>();
+    private IReadOnlyList<CustomerSummary> _results = Array.Empty<CustomerSummary>();
     private int _active = -1;
     private bool _open;
     private bool _creating;
@@ -54,8 +54,9 @@ public partial class CustomerPicker
     /// Moves focus into the search box.
     /// </summary>
     /// <remarks>
-    /// Best-effort: a picker that has not attached its input yet (<see cref="System.InvalidOperationException"/>)
-    /// simply can't take focus yet, so that failure is swallowed.
+    /// Best-effort: a picker that has not attached its input yet
+    /// (<see cref="InvalidOperationException"/>) simply can't take focus yet, so that failure is
+    /// swallowed.
     /// </remarks>
     public async Task FocusAsync()
     {
@@ -63,7 +64,7 @@ public partial class CustomerPicker
         {
             await _input.FocusAsync();
         }
-        catch (System.InvalidOperationException) { }
+        catch (InvalidOperationException) { }
     }
 
     private async Task OnFocusAsync()
@@ -116,7 +117,7 @@ public partial class CustomerPicker
             _active = found.Count > 0 ? 0 : -1;
             _open = true;
         }
-        catch (System.OperationCanceledException) { }
+        catch (OperationCanceledException) { }
     }
 
     private async Task OnKeyDownAsync(KeyboardEventArgs e)

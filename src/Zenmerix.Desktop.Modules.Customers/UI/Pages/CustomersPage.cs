@@ -263,7 +263,7 @@ public class CustomersPage : ComponentBase, IDisposable
     private async Task LoadAsync(CancellationToken ct)
     {
         _created = await Directory.ListCreatedOnThisTillAsync(50, ct);
-        _results = await Directory.SearchAsync(_text, 200, ct);
+        _results = await Directory.SearchAsync(_text, CustomerDirectory.MaxTake, ct);
     }
 
     private async Task OnCreatedAsync(CustomerSummary customer)
