@@ -19,8 +19,8 @@ namespace Zenmerix.Desktop.Modules.Pos.Application;
 /// Spins a cart into one immutable sale, atomically: checkout-sequenced receipt number,
 /// the stamped sale row, its lines and tenders, and the <c>pos.sale.v1</c> outbox op — all
 /// in one transaction. The sale depends on a still-pending quick-created customer (the
-/// §4 DependsOn chain), and a credit remainder books nothing until the backend books it
-/// (§4): there is no local projection of the receivable, by design.
+/// DependsOn chain), and a credit remainder books nothing until the backend books it:
+/// there is no local projection of the receivable, by design.
 /// </summary>
 internal sealed class CheckoutUseCase : ICheckoutService
 {
@@ -95,7 +95,7 @@ internal sealed class CheckoutUseCase : ICheckoutService
             || customer.IsWalkIn
             || (context.WalkIn is not null && customer.Ref == context.WalkIn.Ref);
 
-        // --- Tenders: the capability matrix runs in THIS process (§4) ----------------
+        // --- Tenders: the capability matrix runs in THIS process ---------------------
         var credit = customer is null ? null : new CreditCustomer(isWalkIn, customer.CreditAllowed);
         var settled = TenderCalculator.Settle(
             cart.Totals.GrandTotal,
@@ -109,7 +109,7 @@ internal sealed class CheckoutUseCase : ICheckoutService
         var settlement = settled.Value;
 
         // --- Stock echo: oversell-allowed items check NO limits, so confirmation is
-        // a real gate the backend re-checks (§4) --------------------------------------
+        // a real gate the backend re-checks -------------------------------------------
         var shortfalls = await _stock.CheckAsync(cart, ct);
         // Shortfalls only block when unconfirmed; once confirmed the sale proceeds and
         // OversellConfirmed records that a shortfall was seen.
@@ -125,7 +125,7 @@ internal sealed class CheckoutUseCase : ICheckoutService
             };
         }
 
-        // --- The customer dependency (§4): a quick-created customer still pending
+        // --- The customer dependency: a quick-created customer still pending
         // upload is referenced by client_id, and the sale waits for its 201 -----------
         Guid? dependsOn = null;
         // Only a customer that still has a client id can have a pending create op; if none is
@@ -149,13 +149,13 @@ internal sealed class CheckoutUseCase : ICheckoutService
         var result = await _db.WriteAsync(async scope =>
         {
             // Inside the transaction: receipt numbers stay contiguous under fast repeated
-            // taps, with no in-memory counter to double-issue from (§4.7).
+            // taps, with no in-memory counter to double-issue from.
             var seq = await scope.NextCounterAsync("pos.receipt_no", ct);
             // The sequence number is per till counter, so the device code is what keeps receipt
             // numbers from different tills apart.
             var receiptNo = ReceiptNumber.Format(deviceCode, seq);
 
-            // Stamp the one receipt number (§4.7).
+            // Stamp the one receipt number.
             payload.ReceiptNo = receiptNo;
 
             // The outbox op is enqueued after ReceiptNo is set on the payload, so the queued
@@ -184,7 +184,7 @@ internal sealed class CheckoutUseCase : ICheckoutService
         return result;
     }
 
-    /// <summary>The wire payload, minted fully-formed with its immortal ids (§4).</summary>
+    /// <summary>The wire payload, minted fully-formed with its immortal ids.</summary>
     private static PosSaleV1 BuildPayload(
         Cart cart, CustomerRef? customer, TenderSettlement settlement, SaleMath.Totals totals, string? note)
     {
@@ -193,7 +193,7 @@ internal sealed class CheckoutUseCase : ICheckoutService
         return new PosSaleV1
         {
             SaleId = Uuid7.NewGuid(),
-            // null customer_id = walk-in on the wire (§4.8).
+            // null customer_id = walk-in on the wire.
             Customer = customer?.ToEntityRef(),
             CurrencyId = null,
             FxRateToBase = null,
@@ -266,7 +266,7 @@ internal sealed class CheckoutUseCase : ICheckoutService
         {
             // Discount and VAT per line are recomputed here because the payload only carries the
             // line total; LineTotal itself is still taken from the payload.
-            var a = SaleMath.Line(l.Quantity, l.UnitPrice, l.VatPercent, l.DiscountPercent);
+            var amounts = SaleMath.Line(l.Quantity, l.UnitPrice, l.VatPercent, l.DiscountPercent);
             sale.Lines.Add(new LocalSaleLine
             {
                 LineId = l.LineId,
@@ -279,8 +279,8 @@ internal sealed class CheckoutUseCase : ICheckoutService
                 ListUnitPrice = l.ListUnitPrice,
                 VatPercent = l.VatPercent,
                 DiscountPercent = l.DiscountPercent,
-                Discount = a.Discount,
-                Vat = a.Vat,
+                Discount = amounts.Discount,
+                Vat = amounts.Vat,
                 LineTotal = l.LineTotal,
             });
         }

@@ -3,7 +3,7 @@ using Zenmerix.Desktop.Core.Results;
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// Client-side checkout (design §5): settles the cart and records the sale locally for the outbox.
+/// Client-side checkout: settles the cart and records the sale locally for the outbox.
 /// </summary>
 public interface ICheckoutService
 {

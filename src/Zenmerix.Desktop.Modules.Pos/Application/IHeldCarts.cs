@@ -5,7 +5,7 @@ using Zenmerix.Desktop.Modules.Pos.Domain;
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// Parking and resuming carts locally (design §4).
+/// Parking and resuming carts locally.
 /// </summary>
 public interface IHeldCarts
 {

@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// Resolves the POS context (design §5.4) that a sale on this device is made under.
+/// Resolves the POS context that a sale on this device is made under.
 /// </summary>
 public interface IPosContextProvider
 {

@@ -3,7 +3,7 @@ using Zenmerix.Desktop.Core.Results;
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// Prints a <see cref="Receipt"/> (design §4.4) in the chosen <see cref="ReceiptFormat"/>.
+/// Prints a <see cref="Receipt"/> in the chosen <see cref="ReceiptFormat"/>.
 /// </summary>
 public interface IReceiptPrinter
 {

@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// Assembles a <see cref="Receipt"/> for a stored sale (design §4.4).
+/// Assembles a <see cref="Receipt"/> for a stored sale.
 /// </summary>
 public interface IReceiptService
 {

@@ -1,8 +1,7 @@
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// Local sales only (design §11.1): history is the device's own sales, never the cross-site server
-/// history.
+/// Local sales only: history is the device's own sales, never the cross-site server history.
 /// </summary>
 public interface ISalesHistory
 {

@@ -3,9 +3,9 @@ using Zenmerix.Desktop.Modules.Pos.Domain;
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// Speculative, local-only stock projection (design §5.2): the local pull quantity minus this
-/// device's sales the server has not yet counted — pending ones (the server never saw them) and
-/// synced ones acknowledged after the last pull.
+/// Speculative, local-only stock projection: the local pull quantity minus this device's sales
+/// the server has not yet counted — pending ones (the server never saw them) and synced ones
+/// acknowledged after the last pull.
 /// </summary>
 public interface IStockService
 {

@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
 /// <summary>
-/// How a receipt is rendered (design §4.4): an 80mm thermal roll or a standard A4 document.
+/// How a receipt is rendered: an 80mm thermal roll or a standard A4 document.
 /// </summary>
 public enum ReceiptFormat
 {

@@ -7,7 +7,7 @@ using Zenmerix.Sync.Contracts.Entities;
 
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
-/// <summary>Where a cached checkout sits in its push cycle (design §6.5).</summary>
+/// <summary>Where a cached checkout sits in its push cycle.</summary>
 public enum SaleSyncState
 {
     /// <summary>Not yet sent to the server.</summary>

@@ -24,7 +24,7 @@ internal sealed class SalesHistory : ISalesHistory
         ArgumentNullException.ThrowIfNull(query);
         // Take is clamped to 1..500, so zero or negative asks for one row and large requests are
         // capped.
-        var take = Math.Clamp(query.Take, 1, 500);
+        var take = Math.Clamp(query.Take, 1, SalesQuery.MaxTake);
         var search = query.Search?.Trim();
 
         return _db.ReadAsync<IReadOnlyList<SaleSummary>>(async db =>

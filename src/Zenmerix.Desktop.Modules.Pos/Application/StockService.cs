@@ -8,7 +8,7 @@ using Zenmerix.Desktop.Modules.Pos.Persistence;
 
 namespace Zenmerix.Desktop.Modules.Pos.Application;
 
-/// <summary>The `ICatalog`-backed <see cref="IStockService"/> (design §5.2): the server pull plus the
+/// <summary>The `ICatalog`-backed <see cref="IStockService"/>: the server pull plus the
 /// not-yet-synced sales overlaid on it, so the counter sees what is genuinely left.</summary>
 internal sealed class StockService : IStockService
 {

@@ -1,8 +1,8 @@
 namespace Zenmerix.Desktop.Modules.Pos.Domain;
 
 /// <summary>
-/// Stable error codes of the POS module (design §5.7, §5.9, §8.3): a cart rejection, a payment rule and
-/// a context failure assert on a well-known code rather than free text.
+/// Stable error codes of the POS module: a cart rejection, a payment rule and a context failure
+/// assert on a well-known code rather than free text.
 /// </summary>
 public static class PosErrorCodes
 {

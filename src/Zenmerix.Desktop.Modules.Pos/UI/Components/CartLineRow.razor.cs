@@ -53,7 +53,7 @@ public class CartLineRow : ComponentBase
     [Parameter, EditorRequired]
     public Func<CartLine, int, Task<Result>> SetQuantity { get; set; }
 
-    /// <summary>Overrides the unit price (needs <c>SellPrice:Override</c>).</summary>
+    /// <summary>Overrides the unit price (needs <c>POS Price Override</c>).</summary>
     [Parameter, EditorRequired]
     public Func<CartLine, decimal, Result> OverridePrice { get; set; }
 

@@ -6,7 +6,7 @@ using Zenmerix.Desktop.UI.Kit.Components;
 namespace Zenmerix.Desktop.Modules.Pos.UI.Components;
 
 /// <summary>
-/// Sales parked on this terminal (1.9 §8). Resuming switches the cart to the parked sale — and holds
+/// Sales parked on this terminal. Resuming switches the cart to the parked sale — and holds
 /// the current one first, which the dialog warns about when <see cref="CurrentCartEmpty"/> is false.
 /// </summary>
 public partial class HeldCartsDialog
@@ -51,8 +51,8 @@ public partial class HeldCartsDialog
 		{
 			// _busy disables every row button until this finishes, so a second click can't resume
 			// or delete mid-call.
-			var r = await Terminal.ResumeAsync(id);
-			if (r.IsSuccess)
+			var result = await Terminal.ResumeAsync(id);
+			if (result.IsSuccess)
 			{
 				await OnResumed.InvokeAsync();
 			}
@@ -60,7 +60,7 @@ public partial class HeldCartsDialog
 			{
 				// On failure the list is re-read, since the sale may have been resumed or removed
 				// elsewhere.
-				_error = r.Error.Message;
+				_error = result.Error.Message;
 				_items = await Terminal.ListHeldAsync();
 			}
 		}

@@ -7,8 +7,8 @@ using Zenmerix.Desktop.UI.Kit.Components;
 namespace Zenmerix.Desktop.Modules.Pos.UI.Components;
 
 /// <summary>
-/// The sellable catalog: category chips plus a dense tile grid, filtered by the host's search text
-/// (1.9 §11.2).
+/// The sellable catalog: category chips plus a dense tile grid, filtered by the host's search
+/// text.
 /// Loading is debounced 150 ms so a fast scan or super-typing doesn't hammer the database, and a stale
 /// search is cancelled by the next one. The text itself is owned by the parent.
 /// </summary>
@@ -46,7 +46,7 @@ public partial class ItemGrid
 		// Only a changed search text is debounced; the first load and refresh-only loads query at
 		// once.
 		var immediate = _lastText is null || SearchText == _lastText;   // a first or refresh load skips the debounce
-		// A sale just moved stock, so its tile count is stale (1.9 §9).
+		// A sale just moved stock, so its tile count is stale.
 		if (RefreshToken != _lastRefresh && _lastRefresh >= 0) _categories = await Catalog.GetCategoriesAsync();
 		_lastText = SearchText;
 		_lastRefresh = RefreshToken;
@@ -68,7 +68,7 @@ public partial class ItemGrid
 		try
 		{
 			if (!immediate) await Task.Delay(150, cts.Token);
-			var items = await Catalog.SearchAsync(new CatalogSearch(SearchText, _categoryId, 60), cts.Token);
+			var items = await Catalog.SearchAsync(new CatalogSearch(SearchText, _categoryId, CatalogSearch.DefaultTake), cts.Token);
 			var available = await Stock.GetAvailableAsync(items.Select(i => i.Id), cts.Token);
 			// Checked after both awaits because a newer search may cancel after the last awaited
 			// call completes, which would leave stale results.

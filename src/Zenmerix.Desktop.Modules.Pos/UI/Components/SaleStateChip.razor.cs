@@ -27,7 +27,7 @@ public class SaleStateChip : ComponentBase
                 __builder.OpenComponent<StatusChip>(0);
                 __builder.AddComponentParameter(1, "Tone", ChipTone.Warning);
                 __builder.AddComponentParameter(2, "Title", "Recorded on this till; waiting to reach the server");
-                __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+                __builder.AddAttribute(3, "ChildContent", (RenderFragment)((__builder2) => {
                     __builder2.AddContent(4, "Pending");
                 }));
                 __builder.CloseComponent();
@@ -36,7 +36,7 @@ public class SaleStateChip : ComponentBase
             case SaleSyncState.Synced:
                 __builder.OpenComponent<StatusChip>(5);
                 __builder.AddComponentParameter(6, "Tone", ChipTone.Success);
-                __builder.AddAttribute(7, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+                __builder.AddAttribute(7, "ChildContent", (RenderFragment)((__builder2) => {
                     __builder2.AddContent(8, "Synced");
                 }));
                 __builder.CloseComponent();
@@ -45,7 +45,7 @@ public class SaleStateChip : ComponentBase
                 __builder.OpenComponent<StatusChip>(9);
                 __builder.AddComponentParameter(10, "Tone", ChipTone.Info);
                 __builder.AddComponentParameter(11, "Title", "Synced — the server flagged something to review");
-                __builder.AddAttribute(12, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+                __builder.AddAttribute(12, "ChildContent", (RenderFragment)((__builder2) => {
                     __builder2.AddMarkupContent(13, "Synced · review");
                 }));
                 __builder.CloseComponent();
@@ -54,7 +54,7 @@ public class SaleStateChip : ComponentBase
                 __builder.OpenComponent<StatusChip>(14);
                 __builder.AddComponentParameter(15, "Tone", ChipTone.Danger);
                 __builder.AddComponentParameter(16, "Title", "The server refused this sale");
-                __builder.AddAttribute(17, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) => {
+                __builder.AddAttribute(17, "ChildContent", (RenderFragment)((__builder2) => {
                     __builder2.AddContent(18, "Rejected");
                 }));
                 __builder.CloseComponent();

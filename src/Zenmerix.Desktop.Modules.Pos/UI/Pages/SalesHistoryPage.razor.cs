@@ -76,7 +76,7 @@ public partial class SalesHistoryPage : ComponentBase, IDisposable
         (DateTime from, DateTime to) = Bounds();
         // The list is capped at 500 rows. The summary below is queried by period only, so its
         // totals ignore the search and state filters and the cap.
-        _sales = await History.ListAsync(new SalesQuery(from, to, _search, _state, 500), ct);
+        _sales = await History.ListAsync(new SalesQuery(from, to, _search, _state, SalesQuery.MaxTake), ct);
         _summary = await History.GetSummaryAsync(from, to, ct);
 
         if (_selected is not null)
@@ -116,7 +116,7 @@ public partial class SalesHistoryPage : ComponentBase, IDisposable
     private async Task OnStateChangedAsync(ChangeEventArgs e)
     {
         // "All states" posts an empty value, which fails the parse and clears the filter.
-        _state = System.Enum.TryParse<SaleSyncState>(e.Value?.ToString(), out SaleSyncState state)
+        _state = Enum.TryParse<SaleSyncState>(e.Value?.ToString(), out SaleSyncState state)
             ? state
             : null;
         await LoadAsync();
