@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Identity;
 
 /// <summary>
-/// Result of a successful device enrollment (PLAN-11 §7.1). Consumers must never
+/// Result of a successful device enrollment. Consumers must never
 /// parse DeviceCode.
 /// </summary>
 public sealed record EnrollmentInfo(

@@ -4,7 +4,7 @@ using Zenmerix.Desktop.Core.Results;
 namespace Zenmerix.Desktop.Application.Identity;
 
 /// <summary>
-/// Authentication for the cashier shell (PLAN-11 §6.4). Every method returns Result,
+/// Authentication for the cashier shell. Every method returns Result,
 /// NEVER throws for expected failures.
 /// </summary>
 public interface IAuthService

@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Modules;
 
 /// <summary>
-/// Feature names used for UI gating on the desktop (PLAN-11 §11).
+/// Feature names used for UI gating on the desktop.
 /// </summary>
 public static class DesktopPermissions
 {

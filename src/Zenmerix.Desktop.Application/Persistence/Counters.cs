@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Persistence;
 
 /// <summary>
-/// Reserved <c>SyncCounter</c> names (PLAN-11 §6.5). Any additional counter must be
+/// Reserved <c>SyncCounter</c> names. Any additional counter must be
 /// added here before use.
 /// </summary>
 public static class Counters

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Zenmerix.Desktop.Application.Persistence;
 
 /// <summary>
-/// The local encrypted database (PLAN-11 §4) — the ONE abstraction every repository
+/// The local encrypted database — the ONE abstraction every repository
 /// and sync handler use for business data. All create/update/device-op flows MUST go
 /// through <see cref="WriteAsync{T}"/>: it yields an <see cref="IWriteScope"/> carrying
 /// the context, the outbox writer and the local counters; reads use

@@ -3,7 +3,7 @@ using Zenmerix.Sync.Contracts.Entities;
 namespace Zenmerix.Desktop.Application.ReferenceData;
 
 /// <summary>
-/// Public view of synced company reference data (PLAN-11 §8.2), kept in the local
+/// Public view of synced company reference data, kept in the local
 /// encrypted database; the UI consumes only this interface.
 /// </summary>
 public interface IReferenceData

@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Session;
 
 /// <summary>
-/// The running cashier session (PLAN-11 §6.4/§6.5). <see cref="Changed"/> fires on
+/// The running cashier session. <see cref="Changed"/> fires on
 /// every transition.
 /// </summary>
 public interface ICurrentSession

@@ -1,6 +1,6 @@
 namespace Zenmerix.Desktop.Application.Session;
 
-/// <summary>The enrolled device (PLAN-11 §7.6) — consumers never
+/// <summary>The enrolled device — consumers never
 /// parse <see cref="DeviceCode"/>.</summary>
 public interface IDeviceContext
 {

@@ -1,6 +1,6 @@
 namespace Zenmerix.Desktop.Application.Session;
 
-/// <summary>Device lifecycle as seen by the desktop (PLAN-11 §6.1.2).</summary>
+/// <summary>Device lifecycle as seen by the desktop.</summary>
 public enum DeviceLifecycleState
 {
     /// <summary>

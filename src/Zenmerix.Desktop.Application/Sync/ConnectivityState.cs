@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Sync;
 
 /// <summary>
-/// The connectivity states the UI distinguishes (PLAN-11 §8.3).
+/// The connectivity states the UI distinguishes.
 /// </summary>
 public enum ConnectivityState
 {

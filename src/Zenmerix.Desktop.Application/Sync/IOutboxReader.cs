@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Sync;
 
 /// <summary>
-/// Read side of the outbox (PLAN-11 §6.3) for the operations-queue dialog.
+/// Read side of the outbox for the operations-queue dialog.
 /// </summary>
 public interface IOutboxReader
 {

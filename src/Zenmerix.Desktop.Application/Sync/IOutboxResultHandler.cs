@@ -4,7 +4,7 @@ using Zenmerix.Sync.Contracts;
 namespace Zenmerix.Desktop.Application.Sync;
 
 /// <summary>
-/// Per-operation-type result handling (PLAN-11 §6.3, §9). Both callbacks receive the
+/// Per-operation-type result handling. Both callbacks receive the
 /// write scope of the outbox update and must be idempotent.
 /// </summary>
 public interface IOutboxResultHandler

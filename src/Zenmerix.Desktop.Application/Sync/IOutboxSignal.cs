@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Sync;
 
 /// <summary>
-/// Post-commit notifications from the outbox writer (PLAN-11 §6.3).
+/// Post-commit notifications from the outbox writer.
 /// </summary>
 public interface IOutboxSignal
 {

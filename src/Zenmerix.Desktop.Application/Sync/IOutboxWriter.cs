@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Sync;
 
 /// <summary>
-/// The ONLY way business code records an operation for sync (PLAN-11 §4.3, §6.5).
+/// The ONLY way business code records an operation for sync.
 /// Must be called inside a write scope so the operation commits in the same
 /// transaction as the business rows.
 /// </summary>

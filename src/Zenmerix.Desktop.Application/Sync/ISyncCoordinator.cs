@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Sync;
 
 /// <summary>
-/// The sync coordinator (PLAN-11 §6.3): callers only request a sync; the coordinator
+/// The sync coordinator: callers only request a sync; the coordinator
 /// runs the cycles.
 /// </summary>
 public interface ISyncCoordinator

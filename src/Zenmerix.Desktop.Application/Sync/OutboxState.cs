@@ -1,6 +1,6 @@
 namespace Zenmerix.Desktop.Application.Sync;
 
-/// <summary>Lifecycle of an outbox row (PLAN-11 §4.3).</summary>
+/// <summary>Lifecycle of an outbox row.</summary>
 public enum OutboxState
 {
     /// <summary>Queued, waiting to be sent.</summary>

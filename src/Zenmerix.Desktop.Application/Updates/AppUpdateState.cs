@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Updates;
 
 /// <summary>
-/// App-update state (PLAN-11 §6.7).
+/// App-update state.
 /// </summary>
 public enum AppUpdateState
 {

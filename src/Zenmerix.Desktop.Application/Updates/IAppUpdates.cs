@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Updates;
 
 /// <summary>
-/// App self-update (PLAN-11 §6.7). The shell owns only the UI around this service.
+/// App self-update. The shell owns only the UI around this service.
 /// </summary>
 public interface IAppUpdates
 {

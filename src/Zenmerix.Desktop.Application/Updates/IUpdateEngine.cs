@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Updates;
 
 /// <summary>
-/// The seam over the update framework's <c>UpdateManager</c> (PLAN-11 §6.7). When
+/// The seam over the update framework's <c>UpdateManager</c>. When
 /// <see cref="IsSupported"/> is false, updates are unavailable.
 /// </summary>
 public interface IUpdateEngine
