@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Application.Modules;
 
 /// <summary>
-/// A sidebar entry a module contributes to the host shell (WF-11, FR-5).
+/// A sidebar entry a module contributes to the host shell.
 /// <see cref="Href"/> must stay in-app under <c>/navigate/</c> so selecting it
 /// preserves offline-readiness. Entries sort by
 /// <see cref="Order"/> then title, matching the MAUI host's ordering.

@@ -1,7 +1,7 @@
 namespace Zenmerix.Desktop.Modules.Catalog.Application;
 
 /// <summary>A branch's local catalog — the inventory items PrimePro replicates down, as they are
-/// on this machine right now (ADR-0037): searchable offline, never a network call. POS uses it
+/// on this machine right now: searchable offline, never a network call. POS uses it
 /// for the product grid and for scan-to-add; the Catalog section uses it as a read-only browser.
 /// Resolved from DI by whoever consumes a catalog.</summary>
 public interface ICatalog
@@ -24,7 +24,7 @@ public interface ICatalog
 
     /// <summary>Any replicated item — active or not — by id, keyed by id. Unlike the active-only
     /// reads, a transaction line for a since-deactivated item still resolves its name and code,
-    /// which matters most for the offline sales queue (ADR-0037).</summary>
+    /// which matters most for the offline sales queue.</summary>
     /// <param name="ids">The item ids wanted; duplicates collapse, unknown ids simply miss.</param>
     /// <param name="ct">Cancellation for aborting the read.</param>
     Task<IReadOnlyDictionary<long, CatalogItem>> GetByIdsAsync(
